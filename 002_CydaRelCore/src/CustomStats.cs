@@ -91,7 +91,7 @@ public static class CustomStats
         List<string> choices = new() { ByCustomer, ByProject, ByTag };
         choices.AddRange(fields);
         // 文本类的订单自定义列才拿来分组（数字列做分组键没有意义）。
-        choices.AddRange(columns.Where(c => c.Type is OrderColumnType.Text or OrderColumnType.LongText).Select(c => c.Name));
+        choices.AddRange(columns.Where(c => c.Type == OrderColumnType.Text).Select(c => c.Name));
         choices.AddRange(new[] { ByMaterial, ByMonth, ByQuarter, ByYear });
         // `Distinct` keeps the first occurrence, so a custom field named like a built-in value, or
         // a name used for both a project field and an order column, appears once.

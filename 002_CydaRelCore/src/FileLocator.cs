@@ -31,7 +31,7 @@ public static class FileLocator
             .ToList();
 
     /// <summary> 决定到底用哪个 excel。优先用 chosenPath，否则按命名规则挑。 </summary>
-    public static string? ResolveExcel(string folder, string? chosenPath)
+    public static string? ResolveExcel(string folder, string? chosenPath = null)
     {
         // A chosen path wins only while the file still exists; a moved or deleted choice falls
         // back to the naming rule.

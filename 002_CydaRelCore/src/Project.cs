@@ -50,6 +50,9 @@ public sealed class Project
 
     public string? Note { get; set; }
     public bool IsDeleted { get; set; }
+
+    /// <summary>已删除（过去）的项目，不参与手工结算。</summary>
+    public bool IsPast => IsDeleted;
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
     public long RowVersion { get; set; }

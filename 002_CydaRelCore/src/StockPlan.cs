@@ -7,6 +7,24 @@
  */
 namespace CydaRel.Core;
 
+/// <summary>
+/// 一种料的备料情况：合同面积、含损耗的净需求、这单已预留 / 已切用的板和库里还空着的板。
+/// Shortage is what is still to be prepared, net of reserved and used area; State says it in words.
+/// </summary>
+public sealed record MaterialNeed(
+    string Name, StockItem? Item, decimal OrderArea, decimal NeedArea,
+    int ReservedCount, decimal ReservedArea, int UsedCount, decimal UsedArea,
+    int AvailableCount, decimal AvailableArea)
+{
+    public decimal Shortage => Math.Max(0m, NeedArea - ReservedArea - UsedArea);
+
+    public string State =>
+        Item == null ? "库存里没有这种料"
+        : Shortage == 0 ? (OrderArea == 0 ? "合同没写这种料" : "已备齐")
+        : AvailableArea >= Shortage ? $"待备 {Shortage:0.##}㎡（库存够）"
+        : $"缺 {Shortage - AvailableArea:0.##}㎡";
+}
+
 /// <summary>备料计划：把合同的材料明细，对比库存现有板材，算出还差什么。</summary>
 public static class StockPlan
 {
