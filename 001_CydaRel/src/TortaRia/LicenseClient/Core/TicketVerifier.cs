@@ -17,16 +17,7 @@ public sealed class TicketVerifier
     /// Built-in key that Production() verifies against; tickets signed with a different private key
     /// will not verify with it.
     /// </summary>
-    private const string ProductionPublicKeyPem =
-        "-----BEGIN PUBLIC KEY-----\n" +
-        "MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEA09f+qC84hYO9PQxlWSIZ\n" +
-        "h3z3KRdMcPrH0n9pltNW+hbGi2FlDrM+kliULl4j5OmuaFfWSIgHk0qxQwb65dLZ\n" +
-        "hkhqIow/8UEDanz4aR7E+lr/qIA5h+f00re6C0sCwJUNBaFpZW5ONizOVi9cfRHH\n" +
-        "+WpMl6TSrWnxK+scDO45xYPuFvK4Yy29PuqK5iSQc7KZ9QbtNOFRfgpz9co6yvdU\n" +
-        "yqfmVFtcpNlP6qXYWeOlmetYL1jVUubqQ8REhzIL5rvftNkqEkFmKlC/tmRYwoCR\n" +
-        "hK2tKC0YKI5eRMqANf5+uL0RZyKI9u9FyhBwm6D2epjD70hy2jruW5JqfZwdlP5u\n" +
-        "9wIDAQAB\n" +
-        "-----END PUBLIC KEY-----\n";
+    private const string ProductionPublicKeyPem = ProductionKey.Pem;
 
     private readonly RSAParameters _key;
 
