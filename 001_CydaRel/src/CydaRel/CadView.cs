@@ -88,7 +88,7 @@ public sealed class CadView : FrameworkElement
                     // Points holds flat x,y pairs, so fewer than 4 values means no segment. For
                     // example, [0,0,10,5] starts at (0,0) and draws a line to (10,5).
                     if (p.Length < 4) continue;
-                    ctx.BeginFigure(new Point(p[0], p[1]), fill: false, isClosed: path.Closed);
+                    ctx.BeginFigure(new Point(p[0], p[1]), isFilled: false, isClosed: path.Closed);
                     var pts = new List<Point>(p.Length / 2);
                     // The i + 1 bound drops a trailing odd value instead of reading past the
                     // array.

@@ -399,7 +399,7 @@ public partial class InventoryPage : UserControl
         // all slabs share one. Two slabs reserved for one order plus one unreserved slab give two
         // values, so nothing is pre-filled.
         var reservedFor = slabs.Select(s => s.ReservedOrderId).Distinct().ToList();
-        var window = new StockOutWindow(StockOutWindow.Mode.SlabOut,
+        var window = new StockOutWindow(StockOutWindow.Mode.UseSlabs,
                                         $"出库 {slabs.Count} 片，面积 {slabs.Sum(s => s.Area):0.###} ㎡，成本 {StockUi.Money(slabs.Sum(s => s.Cost))}。",
                                         reservedFor.Count == 1 ? reservedFor[0] : null) { Owner = Owner };
         if (window.ShowDialog() != true) return;
@@ -464,7 +464,7 @@ public partial class InventoryPage : UserControl
             return;
         }
         if (!App.RequireWrite(Owner)) return;
-        var window = new StockOutWindow(StockOutWindow.Mode.SlabOut, $"预留 {slabs.Count} 片，面积 {slabs.Sum(s => s.Area):0.###} ㎡。", null)
+        var window = new StockOutWindow(StockOutWindow.Mode.UseSlabs, $"预留 {slabs.Count} 片，面积 {slabs.Sum(s => s.Area):0.###} ㎡。", null)
         {
             Owner = Owner,
             Title = "预留给订单",
@@ -500,7 +500,7 @@ public partial class InventoryPage : UserControl
             return;
         }
         if (!App.RequireWrite(Owner)) return;
-        var window = new StockOutWindow(StockOutWindow.Mode.SlabScrap,
+        var window = new StockOutWindow(StockOutWindow.Mode.Scrap,
                                         $"报损 {slabs.Count} 片，成本 {StockUi.Money(slabs.Sum(s => s.Cost))}。") { Owner = Owner };
         if (window.ShowDialog() != true) return;
         var ids = slabs.Select(s => s.Id).ToList();

@@ -10,6 +10,7 @@
 using Microsoft.Win32;
 using CydaRel.Core;
 using System.ComponentModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -359,6 +360,62 @@ public partial class MainWindow : Window
         _sortDirection = direction.GetValueOrDefault();
         column.SortDirection = direction;
         ApplyFilter();
+    }
+
+    /// <summary>
+    /// 表头筛选弹窗：上面是排序按钮，下面是这一列的可选值（后面是行数）。
+    /// “确定”按勾上的值筛选，一个都不勾或“清除”就取消这一列的筛选。
+    /// </summary>
+    private void ShowFilterPopup(DataGridColumn column, Layout.Column c)
+    {
+        if (_filterPopup is { IsOpen: true }) _filterPopup.IsOpen = false;
+        var chosen = _headerFilters.GetValueOrDefault(c.Header);
+        var boxes = FilterChoices(c).Select(x => new CheckBox
+        {
+            Content = $"{x.Value}（{x.Count}）", Tag = x.Value, IsChecked = chosen?.Contains(x.Value) == true, Margin = new Thickness(0, 2, 0, 2)
+        }).ToList();
+
+        void Apply(HashSet<string>? values)
+        {
+            _filterPopup.IsOpen = false;
+            if (values is { Count: > 0 }) _headerFilters[c.Header] = values;
+            else _headerFilters.Remove(c.Header);
+            UpdateHeaderStyles();
+            _pager.Reset();
+            _collapsed.Clear();
+            ApplyFilter();
+        }
+        static void Button(Panel panel, string text, Action click)
+        {
+            var button = new Button { Content = text, Padding = new Thickness(8, 1, 8, 1), Margin = new Thickness(0, 0, 4, 4) };
+            button.Click += (_, _) => click();
+            panel.Children.Add(button);
+        }
+
+        var sorts = new WrapPanel();
+        Button(sorts, "升序", () => { _filterPopup.IsOpen = false; SortBy(column, ListSortDirection.Ascending); });
+        Button(sorts, "降序", () => { _filterPopup.IsOpen = false; SortBy(column, ListSortDirection.Descending); });
+        Button(sorts, "不排序", () => { _filterPopup.IsOpen = false; SortBy(column, null); });
+        var list = new StackPanel();
+        foreach (var box in boxes) list.Children.Add(box);
+        var actions = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
+        Button(actions, "全选", () => boxes.ForEach(b => b.IsChecked = true));
+        Button(actions, "全不选", () => boxes.ForEach(b => b.IsChecked = false));
+        Button(actions, "确定", () => Apply(boxes.Where(b => b.IsChecked == true).Select(b => (string)b.Tag).ToHashSet()));
+        Button(actions, "清除", () => Apply(null));
+
+        var panel = new StackPanel { Margin = new Thickness(8), MinWidth = 180 };
+        panel.Children.Add(sorts);
+        panel.Children.Add(new ScrollViewer { Content = list, MaxHeight = 360, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        panel.Children.Add(actions);
+        _filterPopup = new Popup
+        {
+            Child = new Border { Child = panel, Background = SystemColors.WindowBrush, BorderBrush = SystemColors.ActiveBorderBrush, BorderThickness = new Thickness(1) },
+            PlacementTarget = (UIElement?)HeaderOf(column) ?? Grid,
+            Placement = PlacementMode.Bottom,
+            StaysOpen = false,
+            IsOpen = true,
+        };
     }
 
     private DataGridColumnHeader? HeaderOf(DataGridColumn column)

@@ -20,13 +20,13 @@ public partial class MoneyEditWindow : Window
 
     private MoneyEditWindow() => InitializeComponent();
 
-    public static Result? Edit(Window owner, string title, DateOnly date, decimal? amount, string? account, string? orderId, string? note, IReadOnlyList<(string Id, string Text)> orders, bool showAccount)
+    public static Result? Edit(Window owner, string title, DateOnly date, decimal? amount, string? account, string? orderId, string? note, IReadOnlyList<(string Id, string Text)> orders, bool withAccount = false)
     {
         var w = new MoneyEditWindow { Owner = owner, Title = title };
         w.DateBox.SelectedDate = date.ToDateTime(TimeOnly.MinValue);
         // A null or zero amount leaves the box empty, so the user types a fresh value.
         w.AmountBox.Text = amount is { } a && a != 0 ? a.ToString("0.##") : "";
-        w.AccountLabel.Visibility = w.AccountBox.Visibility = showAccount ? Visibility.Visible : Visibility.Collapsed;
+        w.AccountLabel.Visibility = w.AccountBox.Visibility = withAccount ? Visibility.Visible : Visibility.Collapsed;
         // The fixed account names come first, followed by accounts already used in payments. Null
         // accounts are dropped and duplicates removed.
         w.AccountBox.ItemsSource = new[] { "现金", "微信", "支付宝", "对公账户", "银行卡" }.Concat(App.Repository.GetPayments(null).Select(p => p.Account).OfType<string>()).Distinct().ToList();

@@ -45,6 +45,6 @@ public sealed class OrderColumnEdit
     /// <summary>
     /// A new row starts as single-select.
     /// </summary>
-    public string TypeName { get; set; } = OrderColumnDef.TypeName(OrderColumnType.SingleSelect);
+    public string TypeName { get; set; } = OrderColumnDef.TypeName(OrderColumnType.Choice);
     public string OptionsText { get; set; } = "";
 }

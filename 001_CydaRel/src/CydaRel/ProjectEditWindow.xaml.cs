@@ -37,11 +37,26 @@ public partial class ProjectEditWindow : Window
     /// </summary>
     public string ProjectId => _project.Id;
 
-    public ProjectEditWindow(Project project, bool isCreating = false)
+    /// <param name="edit">要编辑的项目；null = 新建（沿用上次新建时的工序、标签、字段和选项）。</param>
+    public ProjectEditWindow(Project? edit, string? customerName, string? customerPhone)
     {
         InitializeComponent();
+        var isCreating = edit is null;
+        var project = edit ?? new Project
+        {
+            Tags = TagText.Join(App.Settings.LastNewProjectTags),
+            Extra = new(App.Settings.LastNewProjectFields, StringComparer.Ordinal),
+            Stages = App.Settings.LastNewProjectStages.Distinct().ToDictionary(s => s, _ => DateTime.Today.ToString("yyyy-MM-dd"), StringComparer.Ordinal),
+        };
         _project = project;
         _isNew = isCreating;
+        EditPanel.Visibility = isCreating ? Visibility.Collapsed : Visibility.Visible;
+        NewPanel.Visibility = isCreating ? Visibility.Visible : Visibility.Collapsed;
+        CopyExcelBox.IsChecked = App.Settings.NewProjectCopyExcel;
+        CopyDwgBox.IsChecked = App.Settings.NewProjectCopyDwg;
+        OpenAfterBox.IsChecked = App.Settings.NewProjectOpenFolder;
+        OpenDwgBox.IsChecked = App.Settings.NewProjectOpenDwg;
+        CustomerBox.Text = customerName ?? "";
         // 序号：只有新建时可改；其他编辑入口不让改（老项目的序号可能本就与目录名
         // 不一致，避免无意改脏）。
         NoBox.Text = project.ProjectNo == "0" ? "" : project.ProjectNo;
@@ -53,7 +68,7 @@ public partial class ProjectEditWindow : Window
         NameBox.Text = project.Name;
         DateBox.SelectedDate = project.OrderDate.HasValue
             ? project.OrderDate.Value.ToDateTime(TimeOnly.MinValue) : null;
-        PhoneBox.Text = project.OrderPhone ?? "";
+        PhoneBox.Text = customerPhone ?? "";
         NoteBox.Text = project.Note ?? "";
         FolderBox.Text = project.FolderPath;
         // 已完成的项目不能结算/反结算——past 的项目不参与财务手动操作
@@ -70,6 +85,35 @@ public partial class ProjectEditWindow : Window
         BuildFields();
 
         Loaded += (_, _) => NameBox.Focus();
+    }
+
+    /// <summary>工序：配置里的状态 + 本项目已有的，每个一个勾和一个日期（没记录的日期默认今天）。</summary>
+    void BuildStages()
+    {
+        foreach (var stage in App.Statuses.Concat(_project.Stages.Keys).Distinct())
+        {
+            var has = _project.Stages.TryGetValue(stage, out var text);
+            var check = new CheckBox { Content = stage, IsChecked = has, Margin = new Thickness(0, 0, 4, 4), VerticalAlignment = VerticalAlignment.Center };
+            var date = new DatePicker
+            {
+                Width = 120, Margin = new Thickness(0, 0, 12, 4),
+                SelectedDate = has && DateTime.TryParse(text, out var d) ? d : DateTime.Today,
+            };
+            StagesPanel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { check, date } });
+            _stageBoxes.Add((stage, check, date));
+        }
+    }
+
+    /// <summary>标签：配置里的标签 + 本项目已有的，勾上的是本项目的。</summary>
+    void BuildTags()
+    {
+        var current = _project.TagList;
+        foreach (var tag in App.Tags.Concat(current).Distinct())
+        {
+            var box = new CheckBox { Content = tag, IsChecked = current.Contains(tag), Margin = new Thickness(0, 0, 12, 4), VerticalAlignment = VerticalAlignment.Center };
+            TagsPanel.Children.Add(box);
+            _tagBoxes.Add(box);
+        }
     }
 
     /// <summary>动态生成字段的输入行（配置里的字段 + 本项目已有的字段）。</summary>

@@ -47,7 +47,7 @@ public partial class StockOutWindow : Window
     private readonly List<StockItem> _auxItems = new();
 
     /// <param name="presetOrderId">预选订单。</param>
-    public StockOutWindow(Mode mode, string summary, string? presetOrderId)
+    public StockOutWindow(Mode mode, string summary = "", string? presetOrderId = null)
     {
         InitializeComponent();
         _mode = mode;

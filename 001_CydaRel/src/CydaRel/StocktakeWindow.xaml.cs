@@ -26,7 +26,7 @@ public partial class StocktakeWindow : Window
         var balances = StockLedger.Balances(App.Repository.GetStockMoves());
         // Slab and deleted items are left out.
         _rows = App.Repository.GetStockItems().Where(i => !i.IsSlab && !i.IsDeleted)
-.Select(i => (Item: i, Row: new AuxEntry { Item = $"{i.DisplayName}（{i.Unit}）", BookQty = balances.GetValueOrDefault(i.Id).On }))
+.Select(i => (Item: i, Row: new AuxEntry { Item = $"{i.DisplayName}（{i.Unit}）", BookQty = balances.GetValueOrDefault(i.Id).Qty }))
             .ToList();
         Grid.ItemsSource = _rows.Select(r => r.Row).ToList();
     }
