@@ -15,10 +15,10 @@ using CSMath;
 namespace CydaRel.Core;
 
 /// <summary>一段折线：x,y 交替的模型坐标，颜色为最终显示用的 RGB。</summary>
-public sealed record DwgPath(double[] Points, uint Color, bool Closed);
+public sealed record DwgPath(double[] Points, uint ColorRgb, bool Closed);
 
 /// <summary>文字：插入点 + 字高 + 旋转角（弧度）+ 显示颜色。</summary>
-public sealed record DwgText(double X, double Y, double Height, double Rotation, string Text, uint Color);
+public sealed record DwgText(double X, double Y, double Height, double Rotation, string Text, uint ColorRgb);
 
 public sealed class DwgDrawing
 {

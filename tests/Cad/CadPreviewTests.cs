@@ -43,7 +43,7 @@ public sealed class CadPreviewTests : IDisposable
         var path = Assert.Single(d.Paths);
         Assert.Equal([0, 0, 500, 0], path.Points);
         Assert.False(path.Closed);
-        Assert.Equal(0xFFFFFFu, path.Color);
+        Assert.Equal(0xFFFFFFu, path.ColorRgb);
         Assert.Equal(1, d.SkippedEntities);
         Assert.False(d.IsEmpty);
         // 4% of the 500 span on x, at least 1 unit on the flat y.
@@ -199,7 +199,7 @@ public sealed class CadPreviewTests : IDisposable
     {
         var d = Load(Dxf(Line(0, 0, 1, 1, "L", entityColor), Layer("L", layerColor, 0, layerTrue)));
 
-        Assert.Equal(expected, Assert.Single(d.Paths).Color);
+        Assert.Equal(expected, Assert.Single(d.Paths).ColorRgb);
     }
 
     [Theory]

@@ -77,7 +77,7 @@ public sealed class CadView : FrameworkElement
         _textBrushes.Clear();
         if (_drawing is null) return;
 
-        foreach (var group in _drawing.Paths.GroupBy(p => p.Color))
+        foreach (var group in _drawing.Paths.GroupBy(p => p.ColorRgb))
         {
             var geometry = new StreamGeometry();
             using (var ctx = geometry.Open())
@@ -174,7 +174,7 @@ public sealed class CadView : FrameworkElement
 
             var ft = new FormattedText(text.Text,
                 System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
-                Font, Math.Min(pixelHeight, 400), BrushOf(text.Color), dpi);
+                Font, Math.Min(pixelHeight, 400), BrushOf(text.ColorRgb), dpi);
 
             // Text is anchored at its baseline and may be rotated; match the DWG frame.
             double angleDeg = -text.Rotation * 180 / Math.PI;   // world y-up → screen y-down
