@@ -29,8 +29,8 @@ public static class ProjectCreator
     public static NewProjectPlan Plan(AppSettings settings, string name, DateOnly date, int year)
     {
         var folder = Path.Combine(settings.RootPath, $"{year}年", $"{date:yyyyMMdd}-{name}");
-        var excel = Template(settings.NewProjectExcelTemplate, settings.RootPath, ".xlsx", ".xls", ".xlsm");
-        var dwg = Template(settings.NewProjectDwgTemplate, settings.RootPath, ".dwg");
+        var excel = Template(settings.NewProjectExcelTemplate, FileLocator.ExcelFiles(settings.RootPath));
+        var dwg = Template(settings.NewProjectDwgTemplate, FileLocator.DwgFiles(settings.RootPath));
         return new NewProjectPlan(folder,
             excel, Path.Combine(folder, name + FileLocator.QuoteSuffix + (excel != null ? Path.GetExtension(excel) : ".xlsx")),
             dwg, Path.Combine(folder, name + ".dwg"));
@@ -44,13 +44,8 @@ public static class ProjectCreator
         if (copyDwg && plan.DwgTemplate != null) File.Copy(plan.DwgTemplate, plan.DwgTarget);
     }
 
-    static string? Template(string? chosen, string root, params string[] extensions)
-    {
-        if (!string.IsNullOrWhiteSpace(chosen)) return File.Exists(chosen) ? chosen : null;
-        if (!Directory.Exists(root)) return null;
-        return new DirectoryInfo(root).EnumerateFiles()
-            .Where(f => f.Name.Contains("模板", StringComparison.Ordinal) && !f.Name.StartsWith("~$", StringComparison.Ordinal)
-                        && extensions.Contains(f.Extension, StringComparer.OrdinalIgnoreCase))
-            .MaxBy(f => f.LastWriteTimeUtc)?.FullName;
-    }
+    /// <summary>The FileLocator lists come newest first.</summary>
+    static string? Template(string? chosen, IEnumerable<FileInfo> rootFiles)
+        => !string.IsNullOrWhiteSpace(chosen) ? (File.Exists(chosen) ? chosen : null)
+            : rootFiles.FirstOrDefault(f => f.Name.Contains("模板", StringComparison.Ordinal))?.FullName;
 }

@@ -17,10 +17,10 @@ public sealed class CadDocument
     private readonly Dictionary<string, BlockRecord> _blocks = new(StringComparer.OrdinalIgnoreCase);
 
     internal Layer Layer(string name) =>
-        _layers.TryGetValue(name, out var layer) ? layer : _layers[name] = new Layer { Name = name };
+        _layers.TryGetValue(name, out var layer) ? layer : _layers[name] = new Layer();
 
     internal BlockRecord Block(string name) =>
-        _blocks.TryGetValue(name, out var block) ? block : _blocks[name] = new BlockRecord { Name = name };
+        _blocks.TryGetValue(name, out var block) ? block : _blocks[name] = new BlockRecord();
 }
 
 public readonly struct Color

@@ -17,7 +17,6 @@ public enum LayerFlags
 
 public sealed class Layer
 {
-    internal string Name { get; init; } = "";
     public bool IsOn { get; internal set; } = true;
     public LayerFlags Flags { get; internal set; }
     public Color Color { get; internal set; } = new(7);
@@ -25,7 +24,6 @@ public sealed class Layer
 
 public sealed class BlockRecord
 {
-    internal string Name { get; init; } = "";
     internal XYZ BasePoint { get; set; }
     public List<Entity> Entities { get; } = [];
 }

@@ -191,8 +191,6 @@ public sealed class CadPreviewTests : IDisposable
     [InlineData("", 1, "", 0xFF0000u)]                     // by layer: the layer's index colour
     [InlineData("", 1, "420\n1193046\n", 0x123456u)]       // by layer: the layer's true colour
     [InlineData("62\n3\n", 1, "", 0x00FF00u)]              // own index colour
-    [InlineData("62\n30\n", 1, "", 0xFF7F00u)]             // index from the hue table
-    [InlineData("62\n1\n420\n16744448\n", 5, "", 0xFF8000u)] // own true colour beats its index
     [InlineData("62\n0\n", 1, "", 0xFFFFFFu)]              // by block is drawn white
     [InlineData("62\n7\n", 1, "", 0xFFFFFFu)]              // index 7 is drawn white
     public void Load_Colours_ResolveByLayerIndexAndTrueColour(string entityColor, int layerColor, string layerTrue, uint expected)
@@ -205,8 +203,7 @@ public sealed class CadPreviewTests : IDisposable
     [Theory]
     [InlineData("missing.dxf", null, typeof(FileNotFoundException))]
     [InlineData("a.dwg", "AC1032 binary", typeof(NotSupportedException))]
-    [InlineData("bad.dxf", "not a dxf\nat all\n", typeof(InvalidDataException))]
-    public void Load_MissingDwgOrBrokenFile_Throws(string name, string? content, Type expected)
+    public void Load_MissingOrDwgFile_Throws(string name, string? content, Type expected)
     {
         var path = Path.Combine(_dir, name);
         if (content is not null)

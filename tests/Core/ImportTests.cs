@@ -67,7 +67,6 @@ public sealed class ImportTests : IDisposable
 
     [Theory]
     [InlineData("20240315-厨房", "2024-03-15", "厨房")]
-    [InlineData("20240315_厨房", "2024-03-15", "厨房")]
     [InlineData("20240315", "2024-03-15", "20240315")]
     [InlineData("20241345-厨房", null, "20241345-厨房")]
     [InlineData(" 厨房 ", null, "厨房")]

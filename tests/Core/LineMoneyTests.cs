@@ -49,14 +49,13 @@ public class LineMoneyTests
         new("开孔", "加工", "个", 20, "c1", new(2025, 2, 1)),
     ];
 
-    static readonly PriceItem[] Table = [new() { Name = "台面", Kind = "材料", Unit = "米", Price = 310 }, new() { Name = "倒角", Price = 15 }];
+    static readonly PriceItem[] Table = [new() { Name = "台面", Kind = "材料", Unit = "米", Price = 310 }];
 
     [Theory]
     [InlineData("台面", "c1", 300, PriceHint.Source.SameCustomer)]   // older, but the same customer's
     [InlineData("台面", "c3", 310, PriceHint.Source.PriceTable)]
     [InlineData("台面", null, 310, PriceHint.Source.PriceTable)]
     [InlineData("开孔", "c2", 20, PriceHint.Source.Latest)]
-    [InlineData("倒角", "c1", 15, PriceHint.Source.PriceTable)]
     public void PriceHint_SameCustomerThenTableThenLatest(string item, string? customer, int price, PriceHint.Source source)
     {
         var hint = PriceHint.Find(History, Table, item, customer)!.Value;

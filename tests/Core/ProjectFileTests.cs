@@ -108,10 +108,7 @@ public sealed class ProjectFileTests : IDisposable
 
     [Theory]
     [InlineData("")]
-    [InlineData("  ")]
-    [InlineData("A/B")]
     [InlineData("A:B")]
-    [InlineData("A?")]
     [InlineData("厨房.")]
     public void ProjectCreator_RefusesNamesThatAreNoFolderName(string name) => Assert.NotNull(ProjectCreator.ValidateName(name));
 

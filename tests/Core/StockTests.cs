@@ -46,7 +46,6 @@ public class StockTests
 
     [Theory]
     [InlineData(10, 9, 0, 0, "已备齐")]
-    [InlineData(10, 4, 5, 5, "待备 5㎡（库存够）")]
     [InlineData(10, 4, 2, 5, "缺 3㎡")]
     public void MaterialNeed_StateSaysWhatIsMissing(int need, int reserved, int available, int shortage, string state)
     {

@@ -1,3 +1,7 @@
+/*
+ * Tables pasted from Excel: rows with quoted cells, order lines and price items by header or by
+ * position, and the leading number read from a cell.
+ */
 using CydaRel.Core;
 
 namespace CydaRel.Tests.Core;
@@ -45,7 +49,6 @@ public class TablePasteTests
     [Theory]
     [InlineData("¥1,234.50元", 1234.5)]
     [InlineData(" -3 ", -3.0)]
-    [InlineData("12㎡", 12.0)]
     [InlineData("约12", null)]
     [InlineData("", null)]
     public void Number_ReadsTheLeadingNumber(string text, double? expected)

@@ -1,3 +1,7 @@
+/*
+ * The database file itself: a new file's schema, the upgrade of an older file the test builds
+ * (backup, added columns, renumbered orders), and daily backups with their pruning.
+ */
 using CydaRel.Core;
 using Microsoft.Data.Sqlite;
 

@@ -1,3 +1,7 @@
+/*
+ * Settlements and payments through the repository, summed into the project's money, and the
+ * settled amount that keeps one automatic settlement and makes up the missing payment.
+ */
 using CydaRel.Core;
 
 namespace CydaRel.Tests.Db;

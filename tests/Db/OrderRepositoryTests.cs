@@ -1,3 +1,7 @@
+/*
+ * Orders through the repository: numbers, sub-numbers and drafts, lines and stage info on update,
+ * order columns and their rename, piece archives, the price table, stage rules and custom stats.
+ */
 using CydaRel.Core;
 
 namespace CydaRel.Tests.Db;

@@ -1,3 +1,7 @@
+/*
+ * Projects through the repository: numbering, update, delete and restore with their audit, the
+ * version check against stale saves, stage push to a single order, customers, and list renames.
+ */
 using CydaRel.Core;
 
 namespace CydaRel.Tests.Db;

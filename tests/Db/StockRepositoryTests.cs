@@ -1,3 +1,7 @@
+/*
+ * Stock through the repository: stock-ins with numbered slabs and moves, use, remnants, return,
+ * reserve, scrap and delete under the slab rules, slab edits and material moves.
+ */
 using CydaRel.Core;
 
 namespace CydaRel.Tests.Db;

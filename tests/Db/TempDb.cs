@@ -1,3 +1,7 @@
+/*
+ * A fresh order database file in its own temp folder with a repository over it, and short ways to
+ * add a project or an order; the folder is deleted after.
+ */
 using CydaRel.Core;
 using Microsoft.Data.Sqlite;
 

@@ -44,10 +44,11 @@ public sealed class LicenseClientTests : IDisposable
     [Fact]
     public void Check_WithoutSession_AsksForLogin()
     {
-        var result = Service($"http://127.0.0.1:{FreePort()}").Check();
+        var service = Service($"http://127.0.0.1:{FreePort()}");
 
-        Assert.Equal("login-required", result.Kind);
-        Assert.False(result.IsValid);
+        Assert.Equal("login-required", service.Check().Kind);
+        // With no saved ticket the offline check fails as a network result instead of throwing.
+        Assert.Equal("network", service.CheckCached().Kind);
     }
 
     [Theory]

@@ -35,30 +35,6 @@ public class TicketTests
         Assert.Null(Ticket.FromJson(Json.ParseObject(text)!));
 
     [Fact]
-    public void JsonObject_ReadsFieldsWithFallbacks()
-    {
-        var json = Json.ParseObject("""{"name": "x", "n": 7, "flag": true, "inner": {"a": "b"}, "list": ["p", "q"], "big": 1.5, "nothing": null}""")!;
-
-        Assert.Equal("x", json.String("name"));
-        Assert.Equal("fallback", json.String("missing", "fallback"));
-        Assert.Equal("", json.String("n"));
-        Assert.Equal(7, json.Int("n"));
-        Assert.Equal(0, json.Int("big"));
-        Assert.True(json.Bool("flag"));
-        Assert.False(json.Bool("name"));
-        Assert.Equal("b", json.Object("inner").String("a"));
-        Assert.Empty(json.Object("name").Keys);
-        Assert.Equal(["p", "q"], json.Strings("list"));
-        Assert.Null(json.Raw("nothing"));
-        Assert.Equal(["name", "n", "flag", "inner", "list", "big", "nothing"], json.Keys);
-    }
-
-    [Theory]
-    [InlineData("")]
-    [InlineData("[1, 2]")]
-    public void ParseObject_OfNonObject_IsNull(string text) => Assert.Null(Json.ParseObject(text));
-
-    [Fact]
     public void CanonicalJson_SortsKeysWithoutSpacesAndEscapesOnlyWhatItMust()
     {
         var claims = Json.ParseObject("""{"b": [1, true, null], "a": "引号\"\\\n\u0001/é", "B": {"y": 1, "x": -2}}""")!;

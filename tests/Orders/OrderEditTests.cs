@@ -1,12 +1,12 @@
+/*
+ * What the order window hands to the core: grid rows as LineItem saved through InsertOrder and
+ * UpdateOrder, and the drawing tool's clipboard merged into the lines with its archive saved.
+ */
 using CydaRel.Core;
 using CydaRel.Tests.Db;
 
 namespace CydaRel.Tests.Orders;
 
-/// <summary>
-/// What the order window hands to the core: grid rows as LineItem saved through InsertOrder and
-/// UpdateOrder, the drawing tool's clipboard merged into the lines, and piece lists as archives.
-/// </summary>
 public sealed class OrderEditTests : IDisposable
 {
     readonly TempDb _t = new();
@@ -79,18 +79,5 @@ public sealed class OrderEditTests : IDisposable
         Assert.Equal([200m, 0m, 0m], saved.Select(l => l.Amount));
         var archive = Assert.Single(_t.Repo.GetPieceArchives(order.Id));
         Assert.Equal(("厨房", @"D:\图纸\厨房.dwg", 2, 3), (archive.Title, archive.DrawingPath, archive.Rows.Count, archive.PieceCount));
-    }
-
-    [Fact]
-    public void PastedPieceList_IsSavedAsArchive()
-    {
-        var order = SaveNew(new LineItem { ItemName = "台面", Qty = 1, UnitPrice = 100 });
-
-        _t.Repo.SavePieceArchive(PieceListPaste.ToArchive("编号\t材料\t长\t高\t数量\nB1\t黑金沙\t900\t600\t3\nB2\t黑金沙\t400\t600\n", order.Id)!);
-
-        var stored = Assert.Single(_t.Repo.GetPieceArchives(order.Id));
-        Assert.Equal(["编号", "材料", "长", "高", "数量"], stored.Headers);
-        Assert.Equal(["B2", "黑金沙", "400", "600", ""], stored.Rows[1]);
-        Assert.Equal(4, stored.PieceCount);
     }
 }

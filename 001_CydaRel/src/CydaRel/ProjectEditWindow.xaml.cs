@@ -78,6 +78,8 @@ public partial class ProjectEditWindow : Window
         // box later already has a date.
         SettledDateBox.SelectedDate = (project.SettledAt ?? DateOnly.FromDateTime(DateTime.Today))
             .ToDateTime(TimeOnly.MinValue);
+        // 已记的结算金额带出来，否则保存时空着的框会把它删掉
+        SettledAmountBox.Text = App.Repository.GetSettledAmount(project.Id) is { } settled ? settled.ToString("0.##") : "";
 
         LoadCustomers();
         BuildStages();

@@ -1,10 +1,10 @@
 /*
  * The settings dialog. It loads the five lists into ListEditors, each status's people rule, the
- * order tracking columns, the price table and the folder, backup and display settings. Save
- * stores the lists and applies their renames, the rules (following renamed statuses and people),
- * the columns with their renames, the price table and the settings file, then returns true so the
- * caller reloads; a changed data folder restarts the program instead. Backup now and save a copy
- * act at once, without Save.
+ * order tracking columns, the price table, the folder, template, backup and display settings and
+ * which table columns and filter items are shown. Save stores the lists and applies their renames,
+ * the rules (following renamed statuses and people), the columns with their renames, the price
+ * table and the settings file, then returns true so the caller reloads; a changed data folder
+ * restarts the program instead. Backup now and save a copy act at once, without Save.
  */
 using System.Collections.ObjectModel;
 using System.IO;
@@ -15,7 +15,7 @@ using Microsoft.Data.Sqlite;
 
 namespace CydaRel;
 
-/// <summary>设置：标签、状态、项目字段、部位、人员（含各状态默认人员）、跟踪列、单价表、目录与备份。</summary>
+/// <summary>设置：标签、状态、项目字段、部位、人员（含各状态默认人员）、跟踪列、单价表、目录与备份、显示列。</summary>
 public partial class SettingsWindow : Window
 {
     private readonly ObservableCollection<StageRuleEdit> _rules = new();
@@ -58,7 +58,13 @@ public partial class SettingsWindow : Window
         KeepDaysBox.Text = s.BackupKeepDays.ToString();
         PageSizeBox.Text = s.PageSize.ToString();
         RowHeightBox.Text = s.RowHeight.ToString();
+        ExcelTemplateBox.Text = s.NewProjectExcelTemplate ?? "";
+        DwgTemplateBox.Text = s.NewProjectDwgTemplate ?? "";
         BackupText.Text = App.BackupStatus;
+        // 显示列：不勾的列、筛选项记进 HiddenColumns / HiddenFilters
+        foreach (var (panel, names, hidden) in new[] { (ShownColumnsPanel, Layout.ColumnNames(), s.HiddenColumns), (ShownFiltersPanel, Layout.FilterNames(), s.HiddenFilters) })
+            foreach (var name in names.Distinct())
+                panel.Children.Add(new CheckBox { Content = name, IsChecked = !hidden.Contains(name), Margin = new Thickness(0, 0, 12, 4) });
     }
 
     /// <summary>打开时切到这一页（页名即标签页标题，如“人员”“项目字段”）。</summary>
@@ -102,6 +108,17 @@ public partial class SettingsWindow : Window
         if (Directory.Exists(box.Text)) dialog.InitialDirectory = box.Text;
         if (dialog.ShowDialog(this) == true) box.Text = dialog.FolderName;
     }
+
+    private void BrowseFile_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { Tag: string name } || FindName(name) is not TextBox box) return;
+        var dialog = new Microsoft.Win32.OpenFileDialog { Title = "选择模板文件" };
+        if (File.Exists(box.Text)) dialog.FileName = box.Text;
+        if (dialog.ShowDialog(this) == true) box.Text = dialog.FileName;
+    }
+
+    private static List<string> Unticked(Panel panel)
+        => [.. panel.Children.OfType<CheckBox>().Where(b => b.IsChecked != true).Select(b => (string)b.Content)];
 
     private void ResetColumns_Click(object sender, RoutedEventArgs e)
     {
@@ -217,6 +234,10 @@ public partial class SettingsWindow : Window
         s.BackupKeepDays = keepDays;
         s.PageSize = pageSize;
         s.RowHeight = rowHeight;
+        s.NewProjectExcelTemplate = ExcelTemplateBox.Text.Trim();
+        s.NewProjectDwgTemplate = DwgTemplateBox.Text.Trim();
+        s.HiddenColumns = Unticked(ShownColumnsPanel);
+        s.HiddenFilters = Unticked(ShownFiltersPanel);
         App.SaveSettings();
         // The open database stays in use until the program starts again on the new one.
         if (moved)

@@ -19,7 +19,6 @@ public sealed class LicenseResult
     public string Message { get; }
     public Ticket? Ticket { get; }
     public bool Offline { get; }
-    public bool IsValid => Ticket != null;
 
     public static LicenseResult Ok(Ticket ticket, bool offline) => new("ok", "", ticket, offline);
 
