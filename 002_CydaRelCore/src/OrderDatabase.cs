@@ -3,8 +3,8 @@
  * or brings an older file up to date: it first copies the file to a .bak beside it, then, in one
  * transaction, creates the tables it lacks, adds the columns its tables lack, renumbers orders
  * below version 8 into the date-plus-running-number form, and writes the new SchemaVersion. Open
- * hands out a fresh open connection for every call; ReadVersion reads a file's version without
- * changing or creating it.
+ * hands out a fresh open connection for every call, read-only while ReadOnly is set; ReadVersion
+ * reads a file's version without changing or creating it.
  */
 using System.Globalization;
 using Microsoft.Data.Sqlite;
@@ -83,6 +83,9 @@ public sealed class OrderDatabase
     /// <summary>升级时改动的说明（如订单编号的新旧对照）。</summary>
     public IReadOnlyList<string> UpgradeNotes { get; } = [];
 
+    /// <summary>为 true 时 Open 只给只读连接（授权只读时由 LicenseGate 设），写入报 SQLITE_READONLY。</summary>
+    public bool ReadOnly { get; set; }
+
     /// <summary>打开数据库文件；没有就建库，版本旧就先备份再升级。</summary>
     public OrderDatabase(string path)
     {
@@ -143,7 +146,7 @@ public sealed class OrderDatabase
     /// <summary>开一个新连接（调用方负责释放）。</summary>
     public SqliteConnection Open()
     {
-        var connection = new SqliteConnection(_connectionString);
+        var connection = new SqliteConnection(ReadOnly ? _connectionString + ";Mode=ReadOnly" : _connectionString);
         connection.Open();
         return connection;
     }

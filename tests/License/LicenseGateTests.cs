@@ -1,4 +1,6 @@
 using CydaRel;
+using CydaRel.Tests.Db;
+using Microsoft.Data.Sqlite;
 using TortaRia.LicenseClient.Core;
 
 namespace CydaRel.Tests.License;
@@ -24,13 +26,38 @@ public class LicenseGateTests
         Assert.Equal(notEntitled, status.NotEntitled);
     }
 
+    private static Ticket AcmeTicket() =>
+        Ticket.FromJson(Json.ParseObject("""{"claims": {"username": "alice", "company_name": "Acme", "access_type": "permanent"}, "signature": "c2ln"}""")!)!;
+
     [Fact]
     public void From_OkResult_IsWritable()
     {
-        var ticket = Ticket.FromJson(Json.ParseObject("""{"claims": {"username": "alice", "company_name": "Acme", "access_type": "permanent"}, "signature": "c2ln"}""")!)!;
-        var status = LicenseGate.From(LicenseResult.Ok(ticket, true));
+        var status = LicenseGate.From(LicenseResult.Ok(AcmeTicket(), true));
         Assert.True(status.CanWrite);
         Assert.Equal("Acme", status.Holder);
         Assert.Contains("离线", status.Text);
+    }
+
+    [Fact]
+    public void Apply_ReadOnlyStatus_MakesTheDatabaseReadOnly_UntilAWritableOne()
+    {
+        using var t = new TempDb();
+        var p = t.AddProject("甲");
+        LicenseGate.Database = t.Db;
+        try
+        {
+            LicenseGate.Apply(LicenseGate.From(LicenseResult.Fail("network", "msg")));
+            var refused = Assert.Throws<SqliteException>(() => t.Repo.DeleteProject(p.Id));
+            Assert.Equal(8, refused.SqliteErrorCode);
+            Assert.False(t.Repo.GetProject(p.Id).IsDeleted);
+
+            LicenseGate.Apply(LicenseGate.From(LicenseResult.Ok(AcmeTicket(), false)));
+            t.Repo.DeleteProject(p.Id);
+            Assert.True(t.Repo.GetProject(p.Id).IsDeleted);
+        }
+        finally
+        {
+            LicenseGate.Database = null;
+        }
     }
 }

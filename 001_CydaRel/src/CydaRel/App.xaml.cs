@@ -103,7 +103,8 @@ public partial class App : Application
         EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent,
             new RoutedEventHandler(OnWindowLoaded));
 
-        // 授权：先用本地记下的结果，再联网校验一次
+        // 授权：先用本地记下的结果，再联网校验一次；授权只读时数据库也只读
+        LicenseGate.Database = Database;
         LicenseGate.Apply(LicenseGate.EvaluateLocal());
 
         // The cached licence is already applied, so the window opens in the last known state

@@ -1,6 +1,7 @@
 /*
- * The app's one licence state. Current starts read-only; Apply replaces it and raises Changed so
- * the main window updates its button and title. EvaluateLocal judges the saved ticket without the
+ * The app's one licence state. Current starts read-only; Apply replaces it, makes Database hand
+ * out read-only connections while writing is not allowed, and raises Changed so the main window
+ * updates its button and title. EvaluateLocal judges the saved ticket without the
  * network; CheckOnline asks the server, logging in first with the legacy credentials when there is
  * no session yet. Both go through one LicenseService, whose server address comes from the
  * CYDAREL_LICENSE_SERVER environment variable; without it every online call fails as a network
@@ -27,9 +28,13 @@ public static class LicenseGate
 
     public static event Action? Changed;
 
+    /// <summary>App 开库后交进来；授权只读时它只给只读连接（写入报 SQLITE_READONLY，App 转成授权提示）</summary>
+    public static CydaRel.Core.OrderDatabase? Database { get; set; }
+
     public static void Apply(LicenseStatus status)
     {
         Current = status;
+        if (Database != null) Database.ReadOnly = !status.CanWrite;
         Changed?.Invoke();
     }
 
