@@ -92,6 +92,8 @@ public sealed class OrderDatabase
         _connectionString = new SqliteConnectionStringBuilder { DataSource = path }.ToString();
         var version = ReadVersion(path);
         if (version >= LatestVersion) return;
+        // 新库所在的文件夹不存在时先建好（设置里改了数据文件夹）
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         if (version > 0)
         {
             // The copy is taken before anything is written, through the backup API so that a
@@ -151,7 +153,7 @@ public sealed class OrderDatabase
         return connection;
     }
 
-    /// <summary>读库版本，不建文件、不改库。文件不存在、为空或没有 SchemaVersion 表时为 0。</summary>
+    /// <summary>读库版本，不建文件、不改库。文件不存在、为空、不是数据库或没有 SchemaVersion 表时为 0。</summary>
     public static int ReadVersion(string path)
     {
         if (!File.Exists(path) || new FileInfo(path).Length == 0) return 0;
@@ -159,7 +161,9 @@ public sealed class OrderDatabase
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = 'SchemaVersion'";
-        if ((long)command.ExecuteScalar()! == 0) return 0;
+        // 不是数据库（SQLITE_NOTADB）也算 0：打开它时才报错，由调用方的出错提示接住。
+        try { if ((long)command.ExecuteScalar()! == 0) return 0; }
+        catch (SqliteException ex) when (ex.SqliteErrorCode == 26) { return 0; }
         command.CommandText = "SELECT MAX(Version) FROM SchemaVersion";
         return command.ExecuteScalar() is long v ? (int)v : 0;
     }

@@ -208,5 +208,5 @@ public sealed class DwgReader
     }
 
     public CadDocument Read() =>
-        throw new NotSupportedException("暂不能预览 DWG 图纸：请在 CAD 里另存为 DXF，或直接用 CAD 打开。");
+        throw new NotSupportedException("这个版本不预览 DWG 图纸，请用 CAD 打开。");
 }

@@ -134,9 +134,9 @@ public sealed class OrderServer : IAsyncDisposable
             {
                 return Results.Json(new { message = conflict.Message, entityId = conflict.EntityId }, statusCode: 409);
             }
-            catch (TargetInvocationException ex) when (ex.InnerException is InvalidOperationException refused)
+            catch (TargetInvocationException ex) when (ex.InnerException is InvalidOperationException or ArgumentException)
             {
-                return Results.Json(new { message = refused.Message }, statusCode: 422);
+                return Results.Json(new { message = ex.InnerException.Message }, statusCode: 422);
             }
             if (!method.StartsWith("Get", StringComparison.Ordinal) || method.StartsWith("GetOrCreate", StringComparison.Ordinal))
                 Record(method, parameters, args, result);

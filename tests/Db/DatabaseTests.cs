@@ -25,6 +25,22 @@ public class DatabaseTests
         Assert.Empty(again.UpgradeNotes);
         Assert.Single(new SqliteOrderRepository(again).GetProjects());
         Assert.Empty(Directory.GetFiles(t.Dir, "*.bak"));
+
+        // A data folder that does not exist yet gets made with the new file in it.
+        var moved = Path.Combine(t.Dir, "新文件夹", "order.db");
+        new SqliteOrderRepository(new OrderDatabase(moved)).GetProjects();
+        Assert.Equal(OrderDatabase.LatestVersion, OrderDatabase.ReadVersion(moved));
+    }
+
+    [Fact]
+    public void NotADatabase_ReadsAsVersion0_OpeningItFails_AndLeavesItAlone()
+    {
+        using var t = new TempDb();
+        var notes = Path.Combine(t.Dir, "notes.txt");
+        File.WriteAllText(notes, "这不是数据库，只是一段笔记。");
+        Assert.Equal(0, OrderDatabase.ReadVersion(notes));
+        Assert.Equal(26, Assert.Throws<SqliteException>(() => new OrderDatabase(notes)).SqliteErrorCode);
+        Assert.Equal("这不是数据库，只是一段笔记。", File.ReadAllText(notes));
     }
 
     [Fact]

@@ -121,6 +121,8 @@ public class RemoteClientTests(ServerFixture fx) : IClassFixture<ServerFixture>
         using var connection = fx.SignedIn();
         var missing = Assert.Throws<InvalidOperationException>(() => RemoteRepository.Create(connection).UpdateProject(NewProject("没有这个")));
         Assert.Equal("项目不存在。", missing.Message);
+        var blank = Assert.Throws<InvalidOperationException>(() => RemoteRepository.Create(connection).SaveCustomer(new Customer { Name = " " }));
+        Assert.Equal("客户名称不能为空。", blank.Message);
 
         using var anonymous = fx.Connect();
         Assert.Throws<RemoteAuthException>(() => RemoteRepository.Create(anonymous).GetProjects());

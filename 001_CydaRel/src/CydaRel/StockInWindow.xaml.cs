@@ -165,13 +165,14 @@ public partial class StockInWindow : Window
             MessageBox.Show(this, "没有识别出大板行。\n\n请复制带“长、宽（高）”的几列；不带表头时，先在表格里点到对应的列再粘贴（从“材料”列开始按表格顺序）。", Title);
             return;
         }
-        // The row to copy from is chosen before any parsed rows are added, so every parsed row
-        // without a material gets the same material from the existing rows.
+        // A parsed row without a material takes the material of the row just above it, so rows
+        // pasted after a group's first row (merged cells in Excel) follow that row.
         var prev = _slabs.LastOrDefault(s => !s.IsBlank);              // 解析出来没写材料的沿用上一行的材料
         foreach (var p in parsed)
         {
             p.Material ??= prev?.Material;
             _slabs.Add(p);
+            prev = p;
         }
     }
 
