@@ -83,7 +83,7 @@ public static class OrderSearch
     /// </summary>
     public static string KeyOf(OrderListItem item) => string.Join("|", new[]
     {
-        item.Order.OrderNo ?? "", ProjectSearch.Key(item.ProjectName), item.ProjectNo ?? "", item.Order.SubNoText,
+        ProjectSearch.Key(item.Order.OrderNo), ProjectSearch.Key(item.ProjectName), ProjectSearch.Key(item.ProjectNo), item.Order.SubNoText,
         ProjectSearch.Key(item.CustomerName), ProjectSearch.Key(item.MaterialText), ProjectSearch.Key(item.Order.Note), ProjectSearch.Key(item.Order.Parts),
     }.Concat(item.Order.Extra.Values.Select(ProjectSearch.Key))
      .Concat(item.Order.StagePeople.Values.SelectMany(p => p).Distinct().Select(ProjectSearch.Key))
@@ -109,14 +109,14 @@ public static class OrderSearch
             var o = item.Order;
             // An order counts as deleted if it or its project is deleted.
             return (o.IsDeleted || item.ProjectDeleted) == query.OnlyDeleted
-                && (query.ProjectId == null || o.ProjectId == query.ProjectId)
+                && (string.IsNullOrEmpty(query.ProjectId) || o.ProjectId == query.ProjectId)
                 && (query.Year == null || YearOf(item) == query.Year)
                 && query.Columns.All(c => string.IsNullOrEmpty(c.Value) || o.ExtraValue(c.Key) == c.Value)
                 && (string.IsNullOrEmpty(query.PendingStep) || o.ExtraValue(query.PendingStep).Length == 0)
                 && (!query.OnlyDraft || o.IsDraft)
                 && (!query.OnlyUnfinished || !o.Finished)
                 && (!query.OnlyFinished || o.Finished)
-                && (query.People == null || o.StagePeople.Values.Any(p => p.Any(query.People.Contains)))
+                && (query.People is null or { Count: 0 } || o.StagePeople.Values.Any(p => p.Any(query.People.Contains)))
                 && (!query.ThisMonth || o.OrderDate is { } d && d.Year == now.Year && d.Month == now.Month)
                 && (words.Length == 0 || words.All(w => KeyOf(item).Contains(w, StringComparison.Ordinal)));
         }).ToList();

@@ -15,7 +15,7 @@ public static class ExcelExport
     public static void Save(Report report, string path)
     {
         using var wb = new XLWorkbook();
-        var used = new HashSet<string>();
+        var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (DataTable table in report.Tables)
         {
             var name = SheetName(table.TableName, used);
@@ -68,7 +68,7 @@ public static class ExcelExport
         wb.SaveAs(path);
     }
 
-    /// <summary>Excel 工作表名限制（最长 31，禁 []:*?/\）+ 重名去重。</summary>
+    /// <summary>Excel 工作表名限制（最长 31，禁 []:*?/\）+ 重名去重（不分大小写）。</summary>
     private static string SheetName(string name, HashSet<string> used)
     {
         var clean = new string([.. name.Where(ch => !"[]:*?/\\".Contains(ch))]);

@@ -30,14 +30,14 @@ public static class ProjectSearch
     public static string Key(string? text) => (text ?? "").ToLowerInvariant();
 
     /// <summary>
-    /// The phone number and project number are used raw, like the customer search does.
+    /// The phone number is used raw, like the customer search does.
     /// </summary>
     public static string KeyOf(ProjectListItem item)
     {
         var p = item.Project;
         return string.Join("|", new[]
         {
-            p.ProjectNo ?? "", Key(p.Name), Key(item.CustomerName), item.CustomerPhone ?? "",
+            Key(p.ProjectNo), Key(p.Name), Key(item.CustomerName), item.CustomerPhone ?? "",
             Key(p.Tags), Key(p.Status), Key(p.Note),
         }.Concat(p.Extra.Values.Select(Key)));
     }

@@ -40,13 +40,13 @@ public sealed class QddImport
                     .Where(x => x.Name.Length > 0).ToList()
                 : new List<SummaryLine>();
             var headers = root.TryGetProperty("headers", out var h) && h.ValueKind == JsonValueKind.Array
-                ? h.EnumerateArray().Select(x => x.GetString() ?? "").ToList()
+                ? h.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? x.GetString()! : "").ToList()
                 : new List<string>();
             // Each row keeps its cells in order, and rows are not padded or checked against the
-            // header count.
+            // header count. A non-string cell reads as "" and a row that is not an array as empty.
             var rows = root.TryGetProperty("rows", out var r) && r.ValueKind == JsonValueKind.Array
-                ? r.EnumerateArray().Select(row => (IReadOnlyList<string>)
-                    row.EnumerateArray().Select(c => c.GetString() ?? "").ToList()).ToList()
+                ? r.EnumerateArray().Select(row => (IReadOnlyList<string>)(row.ValueKind != JsonValueKind.Array ? [] :
+                    row.EnumerateArray().Select(c => c.ValueKind == JsonValueKind.String ? c.GetString()! : "").ToList())).ToList()
                 : new List<IReadOnlyList<string>>();
 
             return new QddImport
@@ -93,11 +93,11 @@ public sealed class QddImport
     };
 
     /// <summary>
-    /// A missing property or a non-string value, such as a number or JSON null, reads as "", so
-    /// callers never receive null.
+    /// A missing property, a non-string value, such as a number or JSON null, or an element that
+    /// is not an object reads as "", so callers never receive null.
     /// </summary>
     internal static string ReadString(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
     public sealed record SummaryLine(string Kind, string Name, string Quantity, string Unit);
 }

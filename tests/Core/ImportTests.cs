@@ -76,7 +76,7 @@ public sealed class ImportTests : IDisposable
     const string Qdd = """
         {"drawingPath":"C:\\图\\厨房.dwg","title":"厨房","lines":[
           {"kind":"材料","name":"台面","qty":"3.5","unit":"㎡"},{"kind":"怪","name":"开孔","qty":2,"unit":""},{"name":"","qty":"1"}],
-         "headers":["编号","材料","长","宽","数量"],"rows":[["1","亚洲灰","600","300","2"],["人造石","x","1","1","9"]]}
+         "headers":["编号","材料","长","宽","数量"],"rows":[["1","亚洲灰","600","300","2"],["人造石","x","1","1",9],"坏行"]}
         """;
 
     [Fact]
@@ -90,6 +90,7 @@ public sealed class ImportTests : IDisposable
         var archive = qdd.ToArchive("o1");
         Assert.Equal(("o1", "厨房", 2), (archive.OrderId, archive.Title, archive.PieceCount));
         Assert.Equal("0.36", PieceTableView.Build(archive).Rows[0][7]);
+        Assert.Equal([["人造石", "x", "1", "1", ""], []], qdd.Rows.Skip(1));      // a number cell or a row that is no array reads empty
     }
 
     [Theory]

@@ -1,6 +1,6 @@
 /*
- * Settings saved and loaded again, a new project's folder and templates, the project search the
- * main list runs, project folders resolved through the share proxy, and the file locator, each
+ * Settings saved and loaded again, a new project's folder and templates, the project and order
+ * searches the main list runs, project folders resolved through the share proxy, and the file locator, each
  * over files and folders the test makes in a temp folder that is deleted after.
  */
 using System.Text.Json;
@@ -150,6 +150,25 @@ public sealed class ProjectFileTests : IDisposable
     [MemberData(nameof(Queries))]
     public void ProjectSearch_EverySetMemberMustMatch(ProjectQuery query, string names)
         => Assert.Equal(names, string.Join(",", ProjectSearch.Apply(Projects, query, f => f != "/p/李宅").Select(p => p.Project.Name)));
+
+    static readonly OrderListItem[] Orders =
+    [
+        new() { Order = new ProjectOrder { ProjectId = "p1", OrderNo = "20250305001", StagePeople = { ["下料"] = ["甲"] } }, ProjectNo = "1" },
+        new() { Order = new ProjectOrder { ProjectId = "p2", OrderNo = "20250412001" }, ProjectNo = "2" },
+    ];
+
+    public static TheoryData<OrderQuery, string> OrderQueries => new()
+    {
+        { new OrderQuery { People = ["甲"] }, "p1" },
+        { new OrderQuery { People = [] }, "p1,p2" },
+        { new OrderQuery { ProjectId = "p2" }, "p2" },
+        { new OrderQuery { ProjectId = "" }, "p1,p2" },
+    };
+
+    [Theory]
+    [MemberData(nameof(OrderQueries))]
+    public void OrderSearch_EmptyMembersAddNoFilter(OrderQuery query, string projects)
+        => Assert.Equal(projects, string.Join(",", OrderSearch.Apply(Orders, query).Select(o => o.Order.ProjectId)));
 
     [Fact]
     public void SharePath_ResolvesRelativeFoldersOnTheShare()

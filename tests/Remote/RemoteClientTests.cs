@@ -46,13 +46,14 @@ public class RemoteClientTests(ServerFixture fx) : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public void Probe_NothingListening_IsUnavailable()
+    public void Probe_NothingListeningOrABadAddress_IsUnavailable()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         Assert.Throws<RemoteUnavailableException>(() => RemoteProbe.Probe($"127.0.0.1:{port}"));
+        Assert.Throws<RemoteUnavailableException>(() => RemoteProbe.Probe("127.0.0.1:端口"));
     }
 
     [Theory]

@@ -55,6 +55,10 @@ public static class RemoteProbe
             }
             return (seen, root);
         }
+        catch (UriFormatException ex)
+        {
+            throw new RemoteUnavailableException("服务器地址的格式不对。请检查服务器地址和端口。", ex);
+        }
         catch (HttpRequestException ex)
         {
             throw new RemoteUnavailableException("连不上这个地址。请检查服务器地址和端口，以及服务器电脑是否开机。", ex);
