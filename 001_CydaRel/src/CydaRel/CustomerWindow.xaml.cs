@@ -75,8 +75,9 @@ public partial class CustomerWindow : Window
         StatusText.Text = $"共 {_all.Count} 个客户，当前显示 {shown.Count} 个";
     }
 
-    // Re-filters on every change; a client list is small enough not to debounce.
-    private void SearchBox_TextChanged(object sender, TextChangedEventArgs e) => ApplyFilter();
+    // Re-filters on every change, keeping the selected customer while it still matches; a client
+    // list is small enough not to debounce.
+    private void SearchBox_TextChanged(object sender, TextChangedEventArgs e) => ApplyFilter(Selected?.Customer.Id);
 
     private void Add_Click(object sender, RoutedEventArgs e)
     {

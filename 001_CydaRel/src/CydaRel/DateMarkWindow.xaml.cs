@@ -88,7 +88,7 @@ public partial class DateMarkWindow
         {
             win.HintText.Text = info is null
                 ? $"改日期后点“保存”；点错了可以“{removeText}”。所有改动都会记入修改记录。"
-                : "可以改日期、人员、说明后点“保存”；点错了可以“取消打勾”。所有改动都会记入修改记录。";
+                : $"可以改日期、人员、说明后点“保存”；点错了可以“{removeText}”。所有改动都会记入修改记录。";
         }
 
         // TryParse fails on null or blank input, so an unmarked stage starts at today's date.

@@ -73,7 +73,8 @@ public partial class ProjectEditWindow : Window
         FolderBox.Text = project.FolderPath;
         // 已完成的项目不能结算/反结算——past 的项目不参与财务手动操作
         SettledBox.IsChecked = project.Settled;
-        SettledDateBox.IsEnabled = project.Settled && !project.IsPast;
+        SettledBox.IsEnabled = !project.IsPast;
+        SettledDateBox.IsEnabled = SettledAmountBox.IsEnabled = project.Settled && !project.IsPast;
         // The settled date is filled with today even when the project is unsettled, so ticking the
         // box later already has a date.
         SettledDateBox.SelectedDate = (project.SettledAt ?? DateOnly.FromDateTime(DateTime.Today))

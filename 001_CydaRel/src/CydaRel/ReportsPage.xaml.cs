@@ -4,8 +4,8 @@
  * query reads the option controls on the UI thread and builds one text key from them. If that key
  * is in the cache, the stored Report is shown at once; if not, ReportData is loaded and the report
  * is built on a background task. A version counter drops results from runs that a newer run has
- * replaced. The whole cache and the loaded data are thrown away whenever the database file's
- * last-write time changes.
+ * replaced. The whole cache and the loaded data are thrown away whenever the last-write time of the
+ * database file or its WAL file changes.
  */
 using System.Collections.ObjectModel;
 using System.Data;
@@ -60,7 +60,7 @@ public partial class ReportsPage
     private readonly Dictionary<string, CheckBox> _metricBoxes = [];
     /// <summary>
     /// Keyed by the joined option string built in Run; it is cleared by CheckStamp, so entries live
-    /// only until the database file's write time changes or the user presses the query button.
+    /// only until the database's write time (DataStamp) changes or the user presses the query button.
     /// </summary>
     private readonly Dictionary<string, Report> _cache = new();
     /// <summary>
@@ -136,9 +136,14 @@ public partial class ReportsPage
 
     private static DateTime DataStamp()
     {
-        // The file's write time is the only change signal; if reading it throws an IOException,
-        // MinValue is used.
-        try { return File.GetLastWriteTimeUtc(App.Settings.DbPath); }
+        // The write time of the file or of its WAL file, whichever is later, is the only change
+        // signal, since a write in WAL mode goes to the -wal file first; if reading it throws an
+        // IOException, MinValue is used.
+        try
+        {
+            var db = App.Settings.DbPath;
+            return new[] { File.GetLastWriteTimeUtc(db), File.GetLastWriteTimeUtc(db + "-wal") }.Max();
+        }
         catch (IOException) { return DateTime.MinValue; }
     }
 
@@ -238,9 +243,11 @@ public partial class ReportsPage
     public void ShowStatement(string projectId)
     {
         // This fires SelectionChanged only if another report was selected; the steps below do not
-        // depend on that event. Data is loaded on the UI thread here so the project combo can be
-        // filled before the selection is set.
+        // depend on that event. Data is checked against the database and loaded on the UI thread
+        // here so the project combo can be filled, with projects made since, before the selection
+        // is set.
         ReportList.SelectedItem = Statement;
+        CheckStamp();
         _data ??= ReportData.Load(App.Repository);
         LoadChoices(_data);
         // If the id is not among the loaded projects the selection becomes null, and Run then

@@ -125,15 +125,18 @@ public partial class StockOutWindow : Window
             var balances = StockLedger.Balances(moves);
             var isReturn = _mode == Mode.AuxReturn;
             var shortages = new List<string>();
+            // Rows naming the same item are checked with their running total.
+            var taken = new Dictionary<string, decimal>();
 
             foreach (var row in rows)
             {
                 var item = _auxItems.First(i => i.DisplayName == row.Item);
+                var qty = taken[item.Id] = taken.GetValueOrDefault(item.Id) + row.Qty!.Value;
 
                 // 出库：领用超过账面结存就提示（没录过入库就会查成负数）。
                 // 可能是仓管还没把收货录进来 → 提示确认，不硬卡。
-                if (!isReturn && row.Qty > balances.GetValueOrDefault(item.Id).Qty)
-                    shortages.Add($"{item.DisplayName}：结存 {balances.GetValueOrDefault(item.Id).Qty:0.###}，领用 {row.Qty:0.###}");
+                if (!isReturn && qty > balances.GetValueOrDefault(item.Id).Qty)
+                    shortages.Add($"{item.DisplayName}：结存 {balances.GetValueOrDefault(item.Id).Qty:0.###}，领用 {qty:0.###}");
 
                 // 退库：退回超过这个订单的净领用就提示。按 物料+订单 数流水，
                 // 不能只看物料——一物料多订单，总净领 5 也可能全在别的订单，退 5 会劣化那张单的成本。
@@ -145,8 +148,8 @@ public partial class StockOutWindow : Window
                     var netFromOrder = -moves.Where(m => m.ItemId == item.Id && m.OrderId == orderId
                                                          && m.Kind is "出库" or "退库")
                                             .Sum(m => m.Qty);
-                    if (row.Qty > netFromOrder)
-                        shortages.Add($"{item.DisplayName}：这个订单净领用 {netFromOrder:0.###}，退回 {row.Qty:0.###}");
+                    if (qty > netFromOrder)
+                        shortages.Add($"{item.DisplayName}：这个订单净领用 {netFromOrder:0.###}，退回 {qty:0.###}");
                 }
 
                 // One move per row; rows naming the same item stay separate moves.
