@@ -1,7 +1,7 @@
 /*
  * Settings saved and loaded again, a new project's folder and templates, the project and order
- * searches the main list runs, project folders resolved through the share proxy, and the file locator, each
- * over files and folders the test makes in a temp folder that is deleted after.
+ * searches the main list runs, project folders resolved through the share proxy, and the file
+ * locator, each over files and folders the test makes in a temp folder that is deleted after.
  */
 using System.Text.Json;
 using CydaRel.Core;
