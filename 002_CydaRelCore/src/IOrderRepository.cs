@@ -9,7 +9,7 @@
  */
 namespace CydaRel.Core;
 
-/// <summary>UI 侧数据访问口径（有状态读写仓库）。当前唯一实现为 <see cref="Data.OrderRepository"/>（SQLite 库 + 审计 + 目录规则 + 往来记录自动发生额 + 临时备份，建库期入口收口 OrderDatabase.*）；是否开库由调用方把关。</summary>
+/// <summary>UI 侧数据访问口径（有状态读写仓库）。当前唯一实现为 <see cref="SqliteOrderRepository"/>（SQLite 库 + 审计 + 目录规则 + 往来记录自动发生额 + 临时备份，建库期入口收口 OrderDatabase.*）；是否开库由调用方把关。</summary>
 public interface IOrderRepository
 {
     /// <summary>加载今日一次性的数据库快照：含行号/排序、占用标记（含逾期）、人数/在制件数及异常明细与“从 Excel 导入时标黄”的红色/黄色标记。</summary>
@@ -72,7 +72,7 @@ public interface IOrderRepository
     /// <summary>实体的改动历史（按时间倒序）。</summary>
     IReadOnlyList<AuditEntry> GetAudit(string entityId);
 
-    // ---------- 板材管理（PRD §12）----------
+    // ---------- 板材管理 ----------
     /// <summary>板材规格列表（含规格名称、最高可视“当前待加工”件数）。</summary>
     IReadOnlyList<StockItem> GetStockItems();
     /// <summary>覆盖式保存规格列表（只改编码/名称/最高件数两列，其余保留）。</summary>
@@ -87,7 +87,7 @@ public interface IOrderRepository
     void InsertStockIn(StockIn stockIn, IReadOnlyList<Slab> slabs, IReadOnlyList<StockMove> moves);
     /// <summary>删除入库单 + 其板件 + 其流水。</summary>
     void DeleteStockIn(string id);
-    /// <summary>更新一块板件（撤销出库回可用、修什余料等，PRD §12.9）。</summary>
+    /// <summary>更新一块板件（撤销出库回可用、修什余料等）。</summary>
     void UpdateSlab(Slab slab);
     /// <summary>把板件标记为已出库 + 写出库流水（同一事务）。</summary>
     void UseSlabs(IReadOnlyList<string> ids, string orderId, DateOnly date);
@@ -95,18 +95,18 @@ public interface IOrderRepository
     void ReserveSlabs(IReadOnlyList<string> ids, string orderId);
     /// <summary>还板 = 解除预留（输入/扫码完成 或 删除订单（可恢复软删也解约；硬删除在 PurgeDeletedOrderAsync，同样还板））；流水由界面侧在订单库里成一笔写。</summary>
     void ReturnSlabs(IReadOnlyList<string> ids);
-    /// <summary>报废板（PRD §12.6）+ 写报废流水。</summary>
+    /// <summary>报废板 + 写报废流水。</summary>
     void ScrapSlabs(IReadOnlyList<string> ids, DateOnly date, string note);
-    /// <summary>记录剩料（PRD §12.7）：把多出来的板件存成余料（流程性废料在界面侧另记流水）。</summary>
+    /// <summary>记录剩料：把多出来的板件存成余料（流程性废料在界面侧另记流水）。</summary>
     IReadOnlyList<Slab> AddRemnants(string parentId, IReadOnlyList<Slab> remnants);
-    /// <summary>直接删板件（PRD §12.12）：误生成的余料/拆分出来没用的两件；有留痕（流水）时自动改走作废。</summary>
+    /// <summary>直接删板件：误生成的余料/拆分出来没用的两件；有留痕（流水）时自动改走作废。</summary>
     void DeleteSlabs(IReadOnlyList<string> ids);
     /// <summary>追加出入库流水（不动板件库存）。</summary>
     void InsertStockMoves(IReadOnlyList<StockMove> moves);
-    /// <summary>删单条出入库流水（误操作可从列表删一条记账，本身也留一条「已删流水」备注，PRD §12.9.1）。</summary>
+    /// <summary>删单条出入库流水（误操作可从列表删一条记账，本身也留一条「已删流水」备注）。</summary>
     void DeleteStockMove(string id);
 
-    // ---------- 订单与物料（PRD §10/§11）----------
+    // ---------- 订单与物料 ----------
     /// <summary>订单列表（行=一张订单，按项目聚合，含业务发生时间）。</summary>
     IReadOnlyList<OrderListItem> GetOrders();
 
@@ -122,10 +122,10 @@ public interface IOrderRepository
     /// <summary>覆盖式更新订单（整张重存行项目）。</summary>
     void UpdateOrder(ProjectOrder order, IReadOnlyList<OrderLine> lines);
 
-    /// <summary>移入回收站（订单是真值，PRD §9.6）；其预留板先还板（ReturnSlabs 软禁时跳过）。</summary>
+    /// <summary>移入回收站（订单是真值）；其预留板先还板（ReturnSlabs 软禁时跳过）。</summary>
     void DeleteOrder(string id);
 
-    /// <summary>从回收站恢复（PRD §9.6 双向）：IsDeleted 回写 0 + 保留软删前 DeletedAtPeriod 的快照切片。</summary>
+    /// <summary>从回收站恢复（双向）：IsDeleted 回写 0 + 保留软删前 DeletedAtPeriod 的快照切片。</summary>
     void RestoreOrder(string id);
 
     /// <summary>价格历史（只读聚合；按发生时间倒序）。</summary>
@@ -147,7 +147,7 @@ public interface IOrderRepository
     /// <summary>一次全取全部对账记录（按日期倒序）。</summary>
     IReadOnlyList<Settlement> GetAllSettlements();
 
-    // ---------- 件存档（PRD §9.5.4）----------
+    // ---------- 件存档 ----------
     /// <summary>读订单的件存档列表（默认按入档时间倒序）。</summary>
     IReadOnlyList<PieceArchive> GetPieceArchives(string orderId);
 
@@ -157,23 +157,23 @@ public interface IOrderRepository
     /// <summary>删单条件存档。</summary>
     void DeletePieceArchive(string id);
 
-    // ---------- 价格清单（PRD §11.9）----------
+    // ---------- 价格清单 ----------
     /// <summary>价格清单（按材质/品名/厚度排）。</summary>
     IReadOnlyList<PriceItem> GetPriceItems();
 
     /// <summary>覆盖式保存价格清单（界面传全量；UpdateTime 由库写入）。</summary>
     void SavePriceItems(IReadOnlyList<PriceItem> items);
 
-    /// <summary>主档“已对账金额”（PRD §9.5.5，只读：录入只读，对账单随付款登记自动重建（ProjectSettlementService，§10.13 已砍，对账小计列即权威）；工商程序属外部软件不接入）。
+    /// <summary>主档“已对账金额”（只读：录入只读，对账单随付款登记自动重建（ProjectSettlementService，对账小计列即权威）；工商程序属外部软件不接入）。
     /// 该项目没对账记录时返回 null（金额列空着，不当 0 算）。</summary>
     decimal? GetSettledAmount(string projectId);
 
-    /// <summary>应收改动回灌主档的已对账金额（只由 ProjectListPage.OnArPaid 经手调一次，PRD §9.5.4）：
+    /// <summary>应收改动回灌主档的已对账金额（只由 ProjectListPage.OnArPaid 经手调一次）：
     /// 登记付款→amount=付款行累计已收(≥0)；作废/改下去到 0 或负→amount=NULL（对账空着）；未经手项目主档行保留原值。
     /// UpdatedAt/UpdatedPeriod 给主档同步刷。订单库+主档同库同事务；订单付款流水选 null 则只覆写主档 ArAmount。</summary>
     void ApplySettledAmount(string projectId, DateOnly date, decimal? amount);
 
-    // ---------- 项目往来记录（PRD §9.5）----------
+    // ---------- 项目往来记录 ----------
     /// <summary>项目的往来记录（按日期倒序）。</summary>
     IReadOnlyList<Settlement> GetSettlements(string projectId);
 
@@ -183,24 +183,24 @@ public interface IOrderRepository
     /// <summary>删一条往来记录。</summary>
     void DeleteSettlement(string id);
 
-    /// <summary>项目的实收流水（按日期倒序；PRD §9.5.4 / §9.5.5）。</summary>
+    /// <summary>项目的实收流水（按日期倒序）。</summary>
     IReadOnlyList<Payment> GetPayments(string projectId);
 
     /// <summary>新增/修改实收流水（操作人=当前本地户主；UpdateTime 由存储层写）。
     /// 幂等：(ProjectId, PaymentMethod, PaymentNo) 非空已存在的行只改写不撞唯一软件（Update 而不是 Insert）。</summary>
     void SavePayment(Payment payment);
 
-    /// <summary>删一条实收流水（PRD §9.5.5 对账单本期小计=本期收支合计）。</summary>
+    /// <summary>删一条实收流水（对账单本期小计=本期收支合计）。</summary>
     void DeletePayment(string id);
 
-    // ---------- 人数统计（PRD §16）----------
+    // ---------- 人数统计 ----------
     /// <summary>制版环节按几人算（默认 2 人，库里没有该行时走默认）。</summary>
     IReadOnlyDictionary<string, StagePeopleRule> GetStageRules();
 
     /// <summary>保存制版环节人数规则。</summary>
     void SaveStageRules(IReadOnlyDictionary<string, StagePeopleRule> rules);
 
-    /// <summary>自定义统计（按项目 Notes 文本过滤；原型为您服务“加工费”需求，PRD §16.1）。</summary>
+    /// <summary>自定义统计（按项目 Notes 文本过滤；原型为您服务“加工费”需求）。</summary>
     IReadOnlyList<CustomStat> GetCustomStats();
 
     /// <summary>保存统计列表（覆盖式，顺序保存）。</summary>

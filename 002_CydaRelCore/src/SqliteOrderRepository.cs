@@ -161,8 +161,7 @@ public sealed class SqliteOrderRepository : IOrderRepository
         if (ids.Count == 0) return [];
         // The ids travel as one JSON array parameter and are unpacked by SQLite's json_each, so
         // any number of ids needs only one bound value.
-        var idsJson = JsonSerializer.Serialize(ids);
-        return QueryProjects(idsJson);
+        return QueryProjects(JsonSerializer.Serialize(ids));
     }
 
     /// <summary>
@@ -300,7 +299,7 @@ public sealed class SqliteOrderRepository : IOrderRepository
 
             // The stored timestamp text is parsed back with the same pattern, so the in-memory
             // object matches the database to the second.
-            project.CreatedAt = project.UpdatedAt = DateTime.ParseExact(now, "yyyy-MM-dd HH:mm:ss", null);
+            project.CreatedAt = project.UpdatedAt = DateTime.ParseExact(now, Db.TimeFormat, null);
 
             using var command = connection.CreateCommand();
             command.Transaction = tx;
@@ -355,7 +354,7 @@ public sealed class SqliteOrderRepository : IOrderRepository
         var now = Db.Now();
 
         // 单号工序在项目上改，同步到它唯一的一张单号上
-        var singleOrderIds = new List<string>();
+        var liveOrderIds = new List<string>();
         // Collects the project's live orders; their count decides whether project-level stage
         // edits are allowed.
         using (var find = connection.CreateCommand())
@@ -364,13 +363,13 @@ public sealed class SqliteOrderRepository : IOrderRepository
             find.CommandText = "SELECT Id FROM ProjectOrder WHERE ProjectId = $p AND IsDeleted = 0";
             find.Parameters.AddWithValue("$p", project.Id);
             using var reader = find.ExecuteReader();
-            while (reader.Read()) singleOrderIds.Add(reader.GetString(0));
+            while (reader.Read()) liveOrderIds.Add(reader.GetString(0));
         }
         // With exactly one live order, the project's stage edits are copied onto that order. With
         // none, they stay on the project alone.
-        if (singleOrderIds.Count == 1)
-            PushStagesToOrder(connection, tx, now, singleOrderIds[0], old.Stages, project.Stages);
-        else if (singleOrderIds.Count > 1)
+        if (liveOrderIds.Count == 1)
+            PushStagesToOrder(connection, tx, now, liveOrderIds[0], old.Stages, project.Stages);
+        else if (liveOrderIds.Count > 1)
             // 多张订单时，阶段只能在订单上改。把项目上的改动退回去，免得下一次又覆盖订单
             project.Stages = new Dictionary<string, string>(old.Stages, StringComparer.Ordinal);
 
@@ -400,7 +399,7 @@ public sealed class SqliteOrderRepository : IOrderRepository
             Audit(connection, tx, now, "Project", project.Id, field, before, after);
         // StageSync runs only when the project has live orders; a project with none keeps the
         // stages written above unchanged.
-        if (singleOrderIds.Count > 0)
+        if (liveOrderIds.Count > 0)
             StageSync.Sync(connection, tx, project.Id, StageOrder(connection, tx), true);
 
         // Read back inside the transaction so the caller's object holds the incremented version
@@ -408,7 +407,7 @@ public sealed class SqliteOrderRepository : IOrderRepository
         project.RowVersion = CurrentVersion(connection, tx, "Project", project.Id);
         tx.Commit();
         // The caller's object gets the same timestamp that was stored.
-        project.UpdatedAt = DateTime.ParseExact(now, "yyyy-MM-dd HH:mm:ss", null);
+        project.UpdatedAt = DateTime.ParseExact(now, Db.TimeFormat, null);
     }
 
     /// <summary>项目编号不能跟任何别的项目撞车 —— 不管那个项目是不是已经删除了。
@@ -807,11 +806,11 @@ public sealed class SqliteOrderRepository : IOrderRepository
                     case "Statuses":
                         if (Db.Text(reader, "Status") == oldValue)
                             projectChanges.Add((id, "Status", oldValue, newValue));
-                        var name = Db.Text(reader, "Stages");
-                        var stage = ExtraJson.Parse(name);
+                        var stagesJson = Db.Text(reader, "Stages");
+                        var stages = ExtraJson.Parse(stagesJson);
                         // If the new name already existed as a stage key, its date is overwritten
                         // by the old key's date. Example: {old: d1, new: d2} becomes {new: d1}.
-                        if (stage.Remove(oldValue, out var date)) { stage[newValue] = date; projectChanges.Add((id, "Stages", name, ExtraJson.Format(stage))); }
+                        if (stages.Remove(oldValue, out var date)) { stages[newValue] = date; projectChanges.Add((id, "Stages", stagesJson, ExtraJson.Format(stages))); }
                         break;
                     // Renames an extra-field key in each project; other keys are untouched.
                     case "ProjectFields":
@@ -843,28 +842,28 @@ public sealed class SqliteOrderRepository : IOrderRepository
                 using var reader = read.ExecuteReader();
                 while (reader.Read())
                 {
-                    var name0 = reader.GetString(1);
-                    var stage = ExtraJson.Parse(name0);
+                    var stagesJson = reader.GetString(1);
+                    var stages = ExtraJson.Parse(stagesJson);
                     // Orders without the old stage are left untouched and get no version bump.
-                    if (!stage.Remove(oldValue, out var date)) continue;
-                    stage[newValue] = date;
+                    if (!stages.Remove(oldValue, out var date)) continue;
+                    stages[newValue] = date;
                     // The ?? "" keeps the bound value non-null; the map always still holds the
                     // renamed key at this point.
-                    moved.Add((reader.GetString(0), name0, ExtraJson.Format(stage) ?? ""));
+                    moved.Add((reader.GetString(0), stagesJson, ExtraJson.Format(stages) ?? ""));
                 }
             }
             // Updates run after the reader is closed; changes are gathered first so the table is
             // not written while it is being iterated.
-            foreach (var (id, old0, new0) in moved)
+            foreach (var (id, before, after) in moved)
             {
                 using var update = connection.CreateCommand();
                 update.Transaction = tx;
                 update.CommandText = "UPDATE ProjectOrder SET RowVersion = RowVersion + 1, Stages = $v, UpdatedAt = $now WHERE Id = $id";
-                update.Parameters.AddWithValue("$v", new0);
+                update.Parameters.AddWithValue("$v", after);
                 update.Parameters.AddWithValue("$now", now);
                 update.Parameters.AddWithValue("$id", id);
                 update.ExecuteNonQuery();
-                Audit(connection, tx, now, "Order", id, "Stages", old0, new0);
+                Audit(connection, tx, now, "Order", id, "Stages", before, after);
             }
         }
         // Project updates are applied only after the scan finished, for the same reason.
@@ -1449,11 +1448,11 @@ public sealed class SqliteOrderRepository : IOrderRepository
         var parent = ReadSlabs(connection, tx, "Id = $id AND IsDeleted = 0", ("$id", parentId)).FirstOrDefault() ?? throw new InvalidOperationException("来源大板已不存在。");
         // Only a slab already used by an order can have offcuts.
         if (parent.Status != "已用") throw new InvalidOperationException(parent.SlabNo + " 还没有出库。先把它出库到订单，再登记切剩的余料。");
-        var used = remnants.Sum(r => r.Area);
+        var remnantArea = remnants.Sum(r => r.Area);
         // Every remnant needs positive sides, and their total area must be below the parent's.
         // Example: parent Area 6 with remnants of area 2 and 3 (total 5) passes; a total of 6 is
         // refused.
-        if (remnants.Any(r => r.Length <= 0 || r.Height <= 0) || used >= parent.Area)
+        if (remnants.Any(r => r.Length <= 0 || r.Height <= 0) || remnantArea >= parent.Area)
             throw new InvalidOperationException("余料的长、高要大于 0，总面积要小于来源大板。");
 
         var existing = 0;
@@ -1551,7 +1550,7 @@ public sealed class SqliteOrderRepository : IOrderRepository
     private static void InsertSlab(SqliteConnection connection, SqliteTransaction? tx, Slab slab, string now)
     {
         if (slab.Length <= 0 || slab.Height <= 0) throw new InvalidOperationException("大板 " + slab.SlabNo + " 的长、高要大于 0。");
-        slab.CreatedAt = DateTime.ParseExact(now, "yyyy-MM-dd HH:mm:ss", null);
+        slab.CreatedAt = DateTime.ParseExact(now, Db.TimeFormat, null);
         Execute(connection, tx,
             "INSERT INTO Slab (Id, SlabNo, ItemId, BlockNo, Length, Height, Thickness, UnitCost, Cost, Status, ParentId, StockInId, ReservedOrderId, UsedOrderId, UsedAt, Location, Note, CreatedAt, IsDeleted, UpdatedAt) "
             + "VALUES ($id, $no, $item, $b, $l, $h, $t, $u, $c, $st, $p, $in, $r, $used, $at, $loc, $n, $now, 0, $now)",
@@ -1567,7 +1566,7 @@ public sealed class SqliteOrderRepository : IOrderRepository
     /// </summary>
     private static void InsertMove(SqliteConnection connection, SqliteTransaction? tx, StockMove move, string now)
     {
-        move.CreatedAt = DateTime.ParseExact(now, "yyyy-MM-dd HH:mm:ss", null);
+        move.CreatedAt = DateTime.ParseExact(now, Db.TimeFormat, null);
         Execute(connection, tx,
             "INSERT INTO StockMove (Id, ItemId, MoveDate, Kind, Qty, UnitCost, StockInId, OrderId, Note, CreatedAt) "
             + "VALUES ($id, $item, $d, $k, $q, $u, $in, $o, $n, $now)",
@@ -1826,7 +1825,7 @@ public sealed class SqliteOrderRepository : IOrderRepository
         StageSync.Sync(connection, tx, order.ProjectId, StageOrder(connection, tx), true);
         tx.Commit();
         // The caller's object takes the stored timestamps only after a successful commit.
-        order.CreatedAt = order.UpdatedAt = DateTime.ParseExact(now, "yyyy-MM-dd HH:mm:ss", null);
+        order.CreatedAt = order.UpdatedAt = DateTime.ParseExact(now, Db.TimeFormat, null);
     }
 
     /// <summary>
@@ -2250,13 +2249,13 @@ public sealed class SqliteOrderRepository : IOrderRepository
 
         string? before = null;
         long current = 0;
-        using (var old = connection.CreateCommand())
+        using (var read = connection.CreateCommand())
         {
-            old.Transaction = tx;
+            read.Transaction = tx;
             // Only the payment table has an Account column, so it is selected only there.
-            old.CommandText = $"SELECT Date, Amount, OrderId, Note, RowVersion{(table == "Payment" ? ", Account" : "")} FROM {table} WHERE Id = $id";
-            old.Parameters.AddWithValue("$id", id);
-            using var reader = old.ExecuteReader();
+            read.CommandText = $"SELECT Date, Amount, OrderId, Note, RowVersion{(table == "Payment" ? ", Account" : "")} FROM {table} WHERE Id = $id";
+            read.Parameters.AddWithValue("$id", id);
+            using var reader = read.ExecuteReader();
             if (reader.Read())
             {
                 // The stored values are flattened into the same one-line text that Line builds for
@@ -2282,7 +2281,7 @@ public sealed class SqliteOrderRepository : IOrderRepository
             command.Parameters.AddWithValue("$p", projectId);
             command.Parameters.AddWithValue("$o", Db.Value(orderId));
             // Dates are stored as yyyy-MM-dd text.
-            command.Parameters.AddWithValue("$d", date.ToString("yyyy-MM-dd"));
+            command.Parameters.AddWithValue("$d", date.ToString(Db.DateFormat));
             command.Parameters.AddWithValue("$a", (double)amount);
             command.Parameters.AddWithValue("$n", Db.Value(note?.Trim()));
             // $acc is bound for both tables; the settlement SQL never references it.
@@ -2292,7 +2291,7 @@ public sealed class SqliteOrderRepository : IOrderRepository
         }
 
         // The new values are formatted the same way as the stored ones.
-        var after = Line(date.ToString("yyyy-MM-dd"), amount, orderId, account, note);
+        var after = Line(date.ToString(Db.DateFormat), amount, orderId, account, note);
         // An unchanged save writes no audit entries.
         if (before != after)
         {
@@ -2344,8 +2343,8 @@ public sealed class SqliteOrderRepository : IOrderRepository
     /// prints as "1200.5", 1200.00 as "1200"), then " 订单:" and the order id, the account, and the
     /// trimmed note, each only when present.
     /// </summary>
-    internal static string Line(string d, decimal a, string? o, string? acc, string? n)
-        => $"{d} {a:0.##}{(o is null ? "" : " 订单:" + o)}{(acc is null ? "" : " " + acc)}{(string.IsNullOrWhiteSpace(n) ? "" : " " + n.Trim())}";
+    internal static string Line(string date, decimal amount, string? orderId, string? account, string? note)
+        => $"{date} {amount:0.##}{(orderId is null ? "" : " 订单:" + orderId)}{(account is null ? "" : " " + account)}{(string.IsNullOrWhiteSpace(note) ? "" : " " + note.Trim())}";
 
     // ---------- 读取 ----------
 
@@ -2491,7 +2490,7 @@ public sealed class SqliteOrderRepository : IOrderRepository
         using var connection = _db.Open();
         using var tx = connection.BeginTransaction();
         // Relaxed escaping keeps non-ASCII header and cell text unescaped in the stored JSON.
-        var json = new System.Text.Json.JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+        var options = new System.Text.Json.JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
         using (var command = connection.CreateCommand())
         {
             command.Transaction = tx;
@@ -2499,11 +2498,11 @@ public sealed class SqliteOrderRepository : IOrderRepository
             command.Parameters.AddWithValue("$id", archive.Id);
             command.Parameters.AddWithValue("$o", archive.OrderId);
             // ImportedAt is stored in the same text format the other timestamps use.
-            command.Parameters.AddWithValue("$at", archive.ImportedAt.ToString("yyyy-MM-dd HH:mm:ss"));
+            command.Parameters.AddWithValue("$at", archive.ImportedAt.ToString(Db.TimeFormat));
             command.Parameters.AddWithValue("$t", Db.Value(archive.Title));
             command.Parameters.AddWithValue("$d", Db.Value(archive.DrawingPath));
-            command.Parameters.AddWithValue("$h", JsonSerializer.Serialize(archive.Headers, json));
-            command.Parameters.AddWithValue("$r", JsonSerializer.Serialize(archive.Rows, json));
+            command.Parameters.AddWithValue("$h", JsonSerializer.Serialize(archive.Headers, options));
+            command.Parameters.AddWithValue("$r", JsonSerializer.Serialize(archive.Rows, options));
             command.ExecuteNonQuery();
         }
         // The audit entry goes under the order id, so it appears in the order's history.
