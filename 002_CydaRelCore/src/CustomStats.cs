@@ -120,7 +120,7 @@ public static class CustomStats
         Dictionary<string, OrderListItem> orderById = data.Orders.ToDictionary(o => o.Order.Id);
         // Orders absent from this map get `(0, 0)` through `GetValueOrDefault`, which means zero
         // cost.
-        Dictionary<string, (decimal cost, decimal board)> cost = MaterialCost.ByOrder(data.Slabs, data.StockMoves);
+        Dictionary<string, (decimal SlabCost, decimal AuxCost)> costByOrder = MaterialCost.ByOrder(data.Slabs, data.StockMoves);
 
         Dictionary<string, Acc> acc = new();
 
@@ -163,7 +163,7 @@ public static class CustomStats
                 _ => new[] { OrderKey(o) },
             };
 
-            (decimal matCost, decimal board) = cost.GetValueOrDefault(o.Order.Id);
+            (decimal slabCost, decimal auxCost) = costByOrder.GetValueOrDefault(o.Order.Id);
             // For example, a 1000 order in a project tagged A and B adds 1000 to both A and B.
             // Summing the groups would then show 2000, which is why amounts are blanked in the tag
             // total.
@@ -183,8 +183,8 @@ public static class CustomStats
                 a.Other += lines.Where(x => x.Kind == "其他").Sum(x => x.Amount);
                 a.Area += lines.Where(x => x.Kind == CustomStats.ByMaterial && StockPlan.IsArea(x.Unit))
                     .Sum(x => x.Qty ?? 0);
-                // The order's cost is material cost plus board cost.
-                a.Cost += matCost + board;
+                // The order's cost is its slab cost plus its auxiliary-material cost.
+                a.Cost += slabCost + auxCost;
             }
         }
 
@@ -202,8 +202,8 @@ public static class CustomStats
                 {
                     Level.Project => Keys(p.ProjectId),
                     Level.Time => new[] { TimeKey(p.Date) },
-                    _ => new[] { p.OrderId != null && orderById.TryGetValue(p.OrderId, out OrderListItem? o2)
-                        ? OrderKey(o2) : "（回款未关联订单）" },
+                    _ => new[] { p.OrderId != null && orderById.TryGetValue(p.OrderId, out OrderListItem? linkedOrder)
+                        ? OrderKey(linkedOrder) : "（回款未关联订单）" },
                 };
                 foreach (string key in keys)
                 {
@@ -220,8 +220,8 @@ public static class CustomStats
         // `DBNull` into any of them.
         columns.AddRange(metrics.Select(m => (m, m == OrderCount || m == ProjectCount ? typeof(int) : typeof(decimal))));
 
-        DataTable t = new("自定义统计");
-        foreach (var (n, ty) in columns) t.Columns.Add(n, ty);
+        DataTable table = new("自定义统计");
+        foreach (var (name, type) in columns) table.Columns.Add(name, type);
 
         // 按时间分组时按时间排，别的按金额从大到小。
         IOrderedEnumerable<KeyValuePair<string, Acc>> ordered = level == Level.Time
@@ -232,11 +232,11 @@ public static class CustomStats
         {
             List<object> row = new() { key };
             row.AddRange(metrics.Select(m => Value(m, a, level, projects)));
-            t.Rows.Add(row.ToArray());
+            table.Rows.Add(row.ToArray());
         }
 
         // 合计行。按标签分组时金额不能合计（一个项目算进每个标签），订单数/项目数可以。
-        DataRow total = t.NewRow();
+        DataRow total = table.NewRow();
         total[group] = "合计";
         // Sets are unioned, so an order or project that sits in several tag groups is counted once
         // in the total. Amounts are summed, which doubles them under tags.
@@ -259,9 +259,9 @@ public static class CustomStats
         foreach (string m in metrics)
             total[m] = (m == OrderCount || m == ProjectCount || group != ByTag)
                 ? Value(m, all, level, projects) : DBNull.Value;
-        t.Rows.Add(total);
+        table.Rows.Add(total);
         // Marks the last row of the table as the total row.
-        t.ExtendedProperties["HasTotal"] = true;
+        table.ExtendedProperties["HasTotal"] = true;
 
         // Hints are joined with no separator, so each hint ends with its own full stop.
         List<string> hint = new() { "只算正式订单；订单按订单日期、回款按回款日期统计。" };
@@ -280,7 +280,7 @@ public static class CustomStats
         {
             Title = $"{(spec.Name.Length > 0 ? spec.Name : "自定义统计")}：按{group}（{from:yyyy-MM-dd} ～ {to:yyyy-MM-dd}）",
             Summary = string.Join("", hint),
-            Tables = { t },
+            Tables = { table },
         };
 
         // Creates a group's accumulator the first time its key is seen. The local functions

@@ -178,12 +178,12 @@ public static class PieceTableView
             // Short rows and null cells read as empty strings.
             string Cell(int j) => j < 0 || j >= row.Count ? "" : (row[j] ?? "").Trim();
             string First(IEnumerable<int> indexes) => indexes.Select(Cell).FirstOrDefault(v => v.Length > 0) ?? "";
-            string I(string h) => map.TryGetValue(h, out var ix) ? First(ix) : "";
-            var area = I("面积");
+            string ValueOf(string h) => map.TryGetValue(h, out var columns) ? First(columns) : "";
+            var area = ValueOf("面积");
             // The area is computed only when the source has no area, and it is written with at
             // most three decimals.
-            if (area.Length == 0 && Area(I("长度"), I("高度"), I("数量")) is { } a) area = a.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
-            rows.Add(Headers.Select(h => h == "面积" ? area : I(h)).Concat(extras.Select(First)).ToList());
+            if (area.Length == 0 && Area(ValueOf("长度"), ValueOf("高度"), ValueOf("数量")) is { } a) area = a.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
+            rows.Add(Headers.Select(h => h == "面积" ? area : ValueOf(h)).Concat(extras.Select(First)).ToList());
         }
         return new View(headers, rows);
     }
@@ -195,8 +195,8 @@ public static class PieceTableView
     /// </summary>
     public static decimal? Area(string length, string height, string qty)
     {
-        if (TablePaste.Number(length) is not { } a || TablePaste.Number(height) is not { } b || a <= 0 || b <= 0) return null;
-        var c = qty.Length == 0 ? decimal.One : TablePaste.Number(qty) ?? decimal.Zero;
-        return c > 0 ? Math.Round(a * b * c / 1_000_000m, 3, MidpointRounding.AwayFromZero) : null;
+        if (TablePaste.Number(length) is not { } lengthMm || TablePaste.Number(height) is not { } heightMm || lengthMm <= 0 || heightMm <= 0) return null;
+        var count = qty.Length == 0 ? decimal.One : TablePaste.Number(qty) ?? decimal.Zero;
+        return count > 0 ? Math.Round(lengthMm * heightMm * count / 1_000_000m, 3, MidpointRounding.AwayFromZero) : null;
     }
 }

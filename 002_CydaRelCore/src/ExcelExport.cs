@@ -55,9 +55,9 @@ public static class ExcelExport
                 ws.Row(header + table.Rows.Count).Style.Font.Bold = true;
             // Spans at least one row below the header, so an empty table still gets a boxed header
             // row.
-            var used2 = ws.Range(header, 1, header + Math.Max(table.Rows.Count, 1), table.Columns.Count);
-            used2.Style.Border.InsideBorder = XLBorderStyleValues.Thin;
-            used2.Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
+            var block = ws.Range(header, 1, header + Math.Max(table.Rows.Count, 1), table.Columns.Count);
+            block.Style.Border.InsideBorder = XLBorderStyleValues.Thin;
+            block.Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
             ws.SheetView.FreezeRows(header);
             // Fitting only from the header row to the last data row keeps the long title in row 1
             // from widening column 1; each width then gains 2 and is capped at 60.

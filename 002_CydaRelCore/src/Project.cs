@@ -69,7 +69,7 @@ public sealed class Project
     {
         // Remove returns false when the stage was never recorded, and only then is the stage added
         // with today's date.
-        if (!Stages.Remove(stage)) Stages[stage] = today.ToString("yyyy-MM-dd");
+        if (!Stages.Remove(stage)) Stages[stage] = today.ToString(Db.DateFormat);
     }
 
     /// <summary>

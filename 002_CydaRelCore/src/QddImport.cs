@@ -78,7 +78,7 @@ public sealed class QddImport
             ItemName = l.Name,
             Qty = TablePaste.Number(l.Quantity),
             Unit = string.IsNullOrWhiteSpace(l.Unit) ? null : l.Unit,
-            Note = "来自QDD",
+            Note = QddLineMerge.QddNote,
         }).ToList();
 
     /// <summary>整页模式落进订单附属档。</summary>

@@ -42,16 +42,16 @@ public static partial class Reports
             foreach (var o in group.OrderBy(ReportData.OrderDay).ThenBy(o => ProjectNoService.OrderSortKey(o.Order.OrderNo), StringComparer.Ordinal))
             {
                 var lines = LinesOf(data, o.Order.Id);
-                // a is the area of the order's material lines with an area unit. Processing and
-                // material sums come from lines of kind 加工 and 材料, so lines of any other kind
-                // count in neither.
-                var a = AreaOf(lines);
+                // materialArea is the area of the order's material lines with an area unit.
+                // Processing and material sums come from lines of kind 加工 and 材料, so lines of
+                // any other kind count in neither.
+                var materialArea = AreaOf(lines);
                 var work = lines.Where(l => l.Kind == "加工").Sum(l => l.Amount);
-                area += a;
+                area += materialArea;
                 processing += work;
                 material += lines.Where(l => l.Kind == "材料").Sum(l => l.Amount);
                 detail.Rows.Add(group.Key, o.Order.OrderNo, ReportData.OrderDay(o).ToString("yyyy-MM-dd"), o.ProjectName, $"{o.Order.SubNo}#",
-                    o.MaterialSummary, a, work, o.Amount,
+                    o.MaterialSummary, materialArea, work, o.Amount,
                     o.Order.Finished ? o.Order.FinishedAt?.ToString("yyyy-MM-dd") ?? "已出货" : "");
             }
             // Order amount is the orders' own Amount, which need not equal material plus
@@ -101,15 +101,15 @@ public static partial class Reports
                 // unit cost makes the product null, which counts as 0. Example: 4 at 2.5 gives 10.
                 var material = materialsOf[stockIn.Id].Sum(m => Math.Round(m.Qty * m.UnitCost ?? 0, 2));
                 var slabArea = slabs.Sum(s => s.Area);
-                var c = slabs.Sum(s => s.Cost);
+                var cost = slabs.Sum(s => s.Cost);
                 pieces += slabs.Count;
                 area += slabArea;
-                slabCost += c;
+                slabCost += cost;
                 materialCost += material;
                 // Source order text comes from the stock-in's order and is empty when it has none
                 // or the id is unknown.
                 string sourceOrder = stockIn.OrderId != null && orders.TryGetValue(stockIn.OrderId, out var o) ? OrderText(o) : "";
-                detail.Rows.Add(g.Key, stockIn.Date.ToString("yyyy-MM-dd"), sourceOrder, slabs.Count, slabArea, c, material, c + material, stockIn.Note ?? "");
+                detail.Rows.Add(g.Key, stockIn.Date.ToString("yyyy-MM-dd"), sourceOrder, slabs.Count, slabArea, cost, material, cost + material, stockIn.Note ?? "");
             }
             // The stock-in count is the number of stock-in records in the group, including ones
             // with no slabs or moves.
@@ -134,7 +134,7 @@ public static partial class Reports
             ("订单编号", typeof(string)), ("日期", typeof(string)), ("项目名称", typeof(string)), ("小号", typeof(string)),
             ("材料", typeof(string)), ("订单用量㎡", typeof(decimal)), ("出库大板㎡", typeof(decimal)),
             ("余料㎡", typeof(decimal)), ("净用料㎡", typeof(decimal)), ("损耗㎡", typeof(decimal)), ("损耗率%", typeof(decimal)));
-        var group = NewTable("按材料",
+        var byMaterial = NewTable("按材料",
             ("材料", typeof(string)), ("订单数", typeof(int)), ("订单用量㎡", typeof(decimal)),
             ("净用料㎡", typeof(decimal)), ("损耗㎡", typeof(decimal)), ("损耗率%", typeof(decimal)));
 
@@ -155,7 +155,7 @@ public static partial class Reports
             && usedByOrder.Contains(o.Order.Id))
             .OrderBy(ReportData.OrderDay).ThenBy(o => ProjectNoService.OrderSortKey(o.Order.OrderNo), StringComparer.Ordinal)
             .ToList();
-        var lines = new List<(string Material, decimal Need, decimal Net)>();
+        var usage = new List<(string Material, decimal Need, decimal Net)>();
         foreach (var o in orders)
         {
             // 订单用量：订单里单位为㎡、能对上这种大板的材料行
@@ -179,33 +179,33 @@ public static partial class Reports
                 // per-material summary.
                 detail.Rows.Add(o.Order.OrderNo, ReportData.OrderDay(o).ToString("yyyy-MM-dd"), o.ProjectName, $"{o.Order.SubNo}#", material,
                     need, drawn, reuse, net, need == 0 ? DBNull.Value : net - need, need == 0 ? DBNull.Value : LossRate(net, need));
-                if (need > 0) lines.Add((material, need, net));
+                if (need > 0) usage.Add((material, need, net));
             }
         }
         // Materials are sorted by name in the current culture; the count is detail rows for that
         // material, not distinct orders.
-        foreach (var g in lines.GroupBy(r => r.Material).OrderBy(g => g.Key, StringComparer.CurrentCulture))
+        foreach (var g in usage.GroupBy(r => r.Material).OrderBy(g => g.Key, StringComparer.CurrentCulture))
         {
             var need = g.Sum(r => r.Need);
             var net = g.Sum(r => r.Net);
-            group.Rows.Add(g.Key, g.Count(), need, net, net - need, LossRate(net, need));
+            byMaterial.Rows.Add(g.Key, g.Count(), need, net, net - need, LossRate(net, need));
         }
-        var needTotal = lines.Sum(r => r.Need);
-        var netTotal = lines.Sum(r => r.Net);
-        AddTotal(group, "合计", "材料", "损耗率%");
+        var needTotal = usage.Sum(r => r.Need);
+        var netTotal = usage.Sum(r => r.Net);
+        AddTotal(byMaterial, "合计", "材料", "损耗率%");
         // 实际平均损耗率按总量算，比各行相加准
-        var last = group.Rows.Count - 1;
+        var last = byMaterial.Rows.Count - 1;
         // The total rate is recomputed from overall net and need, so it is weighted by area: rows
         // of need 10, net 11 and need 2, net 3 give 2 over 12, which is 16.7, not the mean of 10
         // and 50.
-        group.Rows[last]["损耗率%"] = needTotal == 0 ? DBNull.Value : LossRate(netTotal, needTotal);
+        byMaterial.Rows[last]["损耗率%"] = needTotal == 0 ? DBNull.Value : LossRate(netTotal, needTotal);
         var rateText = needTotal == 0 ? "—" : $"{LossRate(netTotal, needTotal):0.#}%";
         return new Report
         {
             Title = $"大板实际损耗（{from:yyyy-MM-dd} ～ {to:yyyy-MM-dd}）",
             Summary = $"只统计有大板出库记录的正式订单。净用料 = 出库大板面积 − 登记的余料面积；损耗率 = (净用料 − 订单用量) ÷ 订单用量。"
                     + $"实际平均损耗率 {rateText}，设置里的损耗率 {lossRate:0.#}%。余料没登记时，实际损耗会偏高。",
-            Tables = { group, detail },
+            Tables = { byMaterial, detail },
         };
     }
 

@@ -187,7 +187,7 @@ public static partial class Reports
             };
             // Extra field values come from Project.ExtraValue in the same order as their header
             // columns.
-            row.AddRange(fields.Select(f => (object)p.Project.ExtraValue(f)));
+            row.AddRange(fields.Select(f => p.Project.ExtraValue(f)));
             row.AddRange(new object[]
             {
                 m.OrderCount, m.OrderAmount, m.HasSettlement ? m.SettlementAmount : 0m,

@@ -6,7 +6,6 @@
  * constructed.
  */
 using System.ComponentModel;
-using SC = CydaRel.Core.SensitiveKind;
 
 namespace CydaRel.Core;
 
@@ -97,12 +96,13 @@ public sealed class Slab
     public decimal? Thickness { get; set; }
 
     /// <summary>
-    /// UnitCost is optional while Cost is not; both carry the Sensitive attribute tagged SC.Cost.
+    /// UnitCost is optional while Cost is not; both carry the Sensitive attribute tagged
+    /// SensitiveKind.Cost.
     /// </summary>
-    [Sensitive(new[] { SC.Cost })]
+    [Sensitive(new[] { SensitiveKind.Cost })]
     public decimal? UnitCost { get; set; }
 
-    [Sensitive(new[] { SC.Cost })]
+    [Sensitive(new[] { SensitiveKind.Cost })]
     public decimal Cost { get; set; }
 
     /// <summary>null = 整块大板；有值 = 散片，来自某块大板。</summary>

@@ -66,9 +66,9 @@ public static class StockPlan
         IReadOnlyList<Slab> slabs, decimal lossRate)
     {
         var live = slabs.Where(s => !s.IsDeleted).ToList();
-        var reservedById = live.ToDictionary(s => s.Id);
+        var liveById = live.ToDictionary(s => s.Id);
 
-        // 1. 按「物料」归堆合同需求。料可能写得_细一点（大理石 vs 亚洲灰），就归到能认出来的物料上。
+        // 按「物料」归堆合同需求。料可能写得_细一点（大理石 vs 亚洲灰），就归到能认出来的物料上。
         var groups = new List<(string key, StockItem? item, decimal area)>();
         // Only lines of kind "材料" that have a non-blank name count; all other kinds add nothing.
         foreach (var l in lines.Where(l => l.Kind == "材料" && !string.IsNullOrWhiteSpace(l.ItemName)))

@@ -163,7 +163,7 @@ public static class TablePaste
         // Only the leading run of digits, signs and dots is parsed, so "8.5㎡" reads as 8.5. Text
         // that does not start with a number, such as "约8", or a run like "1-2", fails TryParse and
         // returns null. The invariant culture makes '.' the decimal point.
-        return decimal.TryParse(s[..end], NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? v : (decimal?)null;
+        return decimal.TryParse(s[..end], NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? v : null;
     }
 
     /// <summary>报价明细：认不出类型的行按这个名单判——已知加工名按「加工」（加工是预设项，认得出），其余面积类单位按「材料」。</summary>
