@@ -36,7 +36,7 @@ public sealed class CadView : FrameworkElement
     /// Frozen brushes keyed by packed colour, shared by path layers and text. The cache is cleared
     /// whenever the drawing changes.
     /// </summary>
-    private readonly Dictionary<uint, Brush> _textBrushes = new();
+    private readonly Dictionary<uint, Brush> _brushes = new();
     /// <summary>
     /// _scale is screen pixels per world unit. The offsets are where world (0,0) lands on screen,
     /// with _offsetY applied after y is negated.
@@ -74,7 +74,7 @@ public sealed class CadView : FrameworkElement
     private void BuildGeometry()
     {
         _layers = new();
-        _textBrushes.Clear();
+        _brushes.Clear();
         if (_drawing is null) return;
 
         foreach (var group in _drawing.Paths.GroupBy(p => p.ColorRgb))
@@ -103,13 +103,13 @@ public sealed class CadView : FrameworkElement
 
     private Brush BrushOf(uint rgb)
     {
-        if (!_textBrushes.TryGetValue(rgb, out var brush))
+        if (!_brushes.TryGetValue(rgb, out var brush))
         {
             // Colours are packed as 0xRRGGBB, and each byte cast keeps the low 8 bits. For
             // example, 0xFF8000 gives R=255, G=128, B=0.
             brush = Frozen(new SolidColorBrush(
                 Color.FromRgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb)));
-            _textBrushes[rgb] = brush;
+            _brushes[rgb] = brush;
         }
         return brush;
     }

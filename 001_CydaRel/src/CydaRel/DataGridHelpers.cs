@@ -166,7 +166,7 @@ public static class Layout
         var centerStyle = TextStyle(TextAlignment.Center);
         // Keys are widthPrefix plus header, so grids that use different prefixes keep separate
         // widths for the same header.
-        var settings = App.Settings.ColumnWidths;
+        var savedWidths = App.Settings.ColumnWidths;
         foreach (var column in columns)
         {
             // The alwaysShow column is built even when it appears in hidden.
@@ -177,8 +177,7 @@ public static class Layout
 
             // Sorting uses SortPath when one is given, such as NoSortKey for 序号; the Right flag
             // takes precedence over the left-aligned list.
-            var definition = new DataGridTextColumn { Header = column.Header, Binding = new Binding(column.Path), SortMemberPath = column.SortPath ?? column.Path, ElementStyle = column.Right ? rightStyle : LeftColumns.Contains(column.Header) ? leftStyle : centerStyle, MinWidth = FixedMinWidths.TryGetValue(column.Header, out var minWidth) ? minWidth : 36 };
-            var built = definition;
+            var built = new DataGridTextColumn { Header = column.Header, Binding = new Binding(column.Path), SortMemberPath = column.SortPath ?? column.Path, ElementStyle = column.Right ? rightStyle : LeftColumns.Contains(column.Header) ? leftStyle : centerStyle, MinWidth = FixedMinWidths.TryGetValue(column.Header, out var minWidth) ? minWidth : 36 };
             if (column.Mark)
             {
                 // 完成标记列：只显示月.日，底色和提示来自单元格样式。
@@ -198,7 +197,7 @@ public static class Layout
             {
                 // A saved width is never allowed below MinWidth, so a saved 50 for 客户 becomes 56;
                 // the alwaysShow column always starts as Auto and ignores any saved width.
-                built.Width = column.Header != alwaysShow && settings.TryGetValue(widthPrefix + column.Header, out var width)
+                built.Width = column.Header != alwaysShow && savedWidths.TryGetValue(widthPrefix + column.Header, out var width)
                     ? new DataGridLength(Math.Max(width, built.MinWidth))
                     : DataGridLength.Auto;
             }

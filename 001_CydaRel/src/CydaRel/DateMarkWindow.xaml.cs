@@ -65,10 +65,9 @@ public partial class DateMarkWindow
             win._withPeople = rule.Record || info.People.Count > 0;
             if (win._withPeople)
             {
-                var defaults = rule.Defaults;
                 // An existing date or existing people keep the stored names; only a stage not yet
                 // done with nobody recorded starts with the rule's default people ticked.
-                win.BuildPeople(!blank || info.People.Count > 0 ? (IReadOnlyList<string>)info.People : defaults);
+                win.BuildPeople(!blank || info.People.Count > 0 ? info.People : rule.Defaults);
             }
             else
             {

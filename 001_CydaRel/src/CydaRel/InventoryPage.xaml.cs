@@ -178,7 +178,7 @@ public partial class InventoryPage : UserControl
         var slabById = slabs.ToDictionary(s => s.Id);
 
         // An id missing from the item dictionary gets a placeholder name instead of throwing.
-        string Device(string id) => items.TryGetValue(id, out var i) ? i.DisplayName : "（已删除的物料）";
+        string ItemName(string id) => items.TryGetValue(id, out var i) ? i.DisplayName : "（已删除的物料）";
         // A null or unknown order id gives empty text.
         string Order(string? id) => id is not null && orders.TryGetValue(id, out var o) ? StockUi.OrderText(o) : "";
 
@@ -190,7 +190,7 @@ public partial class InventoryPage : UserControl
             return new SlabRow
             {
                 Slab = s,
-                Material = Device(s.ItemId),
+                Material = ItemName(s.ItemId),
                 Parent = s.ParentId is not null && slabById.TryGetValue(s.ParentId, out var parent) ? parent.SlabNo : "",
                 // “预留给”只对在库的大板有意义；出库之后 ReservedOrderId 已不再承载这个含义。
                 Reserved = s.Status == "在库" ? Order(s.ReservedOrderId) : "",
@@ -230,16 +230,16 @@ public partial class InventoryPage : UserControl
             + $"{(auxRows.Count(r => r.Low) is var low and > 0 ? $"，{low} 种低于下限（红色）。" : "。")}双击一行查看它的流水。";
 
         // 出入库流水
-        MoveRow ToRowM(LedgerRow row) => new()
+        MoveRow ToMoveRow(LedgerRow row) => new()
         {
             Row = row,
-            Item = Device(row.Move.ItemId),
+            Item = ItemName(row.Move.ItemId),
             Order = Order(row.Move.OrderId),
             Note = row.Move.StockInId is not null && ins.TryGetValue(row.Move.StockInId, out var i) ? i.Supplier ?? "" : row.Move.Note ?? "",
         };
         // Display order is newest date first, and moves on the same date are ordered by creation
         // time, newest first.
-        _moveRows = StockLedger.Replay(moves).Select(ToRowM)
+        _moveRows = StockLedger.Replay(moves).Select(ToMoveRow)
             .OrderByDescending(r => r.Move.Date).ThenByDescending(r => r.Move.CreatedAt).ToList();
 
         // 流水页：按物料筛

@@ -335,7 +335,7 @@ public partial class MainWindow : Window
         var path = e.Column.SortMemberPath;
         // Columns without a sort path, the expander column and headers that are not text cannot be
         // sorted or filtered.
-        if (string.IsNullOrEmpty(path) || path == "Expander" || e.Column.Header is not string header) return;
+        if (string.IsNullOrEmpty(path) || path == Layout.ExpanderPath || e.Column.Header is not string header) return;
 
         // A click on a layout column that is not sort-only opens its filter popup instead of
         // sorting.
@@ -531,7 +531,7 @@ public partial class MainWindow : Window
         // Builds the grid columns from the layout, leaving out hidden ones, and restores widths
         // saved under WidthPrefix.
         Layout.BuildColumns(Grid, Layout.ProjectColumns(), App.HiddenColumnSet(),
-            "项目名称", WidthPrefix);
+            Layout.NameColumn, WidthPrefix);
         _widthsCapped = false;
         UpdateHeaderStyles();
     }
@@ -580,7 +580,7 @@ public partial class MainWindow : Window
         var hiddenColumns = App.HiddenColumnSet();
         // The date combo is added only when neither date filter is hidden and the order date
         // column is shown.
-        if (!hidden.Contains("日期") && !hidden.Contains("年份")
+        if (!hidden.Contains(Layout.YearFilter) && !hidden.Contains("年份")
             && !hiddenColumns.Contains("下单日期"))
         {
             _yearBox = FilterUi.AddCombo(FilterPanel, "日期",
@@ -595,8 +595,8 @@ public partial class MainWindow : Window
             // element can have only one parent, so adding them while they are still in a panel
             // would throw.
             foreach (var b in new[] { _fromBox, _toBox })
-                if (b.Parent is Panel p0) p0.Children.Remove(b);
-            if (_toLabel.Parent is Panel p1) p1.Children.Remove(_toLabel);
+                if (b.Parent is Panel pickerParent) pickerParent.Children.Remove(b);
+            if (_toLabel.Parent is Panel labelParent) labelParent.Children.Remove(_toLabel);
             FilterPanel.Children.Add(_fromBox);
             FilterPanel.Children.Add(_toLabel);
             FilterPanel.Children.Add(_toBox);
@@ -631,7 +631,7 @@ public partial class MainWindow : Window
             _fromBox.SelectedDateChanged += (s, e) => Filter_Changed(s, e);
             _toBox.SelectedDateChanged += (s, e) => Filter_Changed(s, e);
         }
-        var custom = _yearBox?.SelectedItem as string == "自定义…";
+        var custom = _yearBox?.SelectedItem as string == DateFilter.Custom;
         // Choosing the custom entry with both pickers empty fills in the first of the current
         // month and today, so the range starts out usable.
         if (custom && _fromBox.SelectedDate == null && _toBox.SelectedDate == null)
@@ -646,7 +646,7 @@ public partial class MainWindow : Window
     private (DateOnly? From, DateOnly? To) DateRange()
     {
         // In custom mode, either end may be empty, which leaves that side of the range open.
-        if ((_yearBox?.SelectedItem as string) == "自定义…")
+        if ((_yearBox?.SelectedItem as string) == DateFilter.Custom)
             return (_fromBox.SelectedDate is { } f ? DateOnly.FromDateTime(f) : null,
                     _toBox.SelectedDate is { } t ? DateOnly.FromDateTime(t) : null);
         // Other entries are turned into a range by DateFilter, relative to today. No range means
@@ -761,10 +761,10 @@ public partial class MainWindow : Window
                 // All non-deleted orders of the project. The row uses them for its order count and
                 // details, whatever subset is shown under it.
                 var all = OrdersOf(p.Project.Id).Where(o => !o.Order.IsDeleted).ToList();
-                var pool0 = orderFilter ? pool(p).Where(o => OrderMatches(o, orderQuery)).ToList() : [.. pool(p)];
+                var visibleOrders = orderFilter ? pool(p).Where(o => OrderMatches(o, orderQuery)).ToList() : [.. pool(p)];
                 // When order filtering or force is on, a project with no qualifying orders is
                 // dropped.
-                if ((orderFilter || force) && pool0.Count == 0) continue;
+                if ((orderFilter || force) && visibleOrders.Count == 0) continue;
 
                 var auto = orderFilter || force;
                 // If the search text does not match the project itself, at least one order must
@@ -772,13 +772,13 @@ public partial class MainWindow : Window
                 // row shows those 2, expanded.
                 if (text.Length > 0 && projectTextHit?.Contains(p.Project.Id) != true)
                 {
-                    pool0 = pool0.Where(o => OrderMatches(o, textQuery)).ToList();
-                    if (pool0.Count == 0) continue;
+                    visibleOrders = visibleOrders.Where(o => OrderMatches(o, textQuery)).ToList();
+                    if (visibleOrders.Count == 0) continue;
                     auto = true;
                 }
                 rows.Add(new ProjectRow(p, FolderExists(p.Project.FolderPath), all, null)
                 {
-                    VisibleChildren = pool0,
+                    VisibleChildren = visibleOrders,
                     AutoExpand = auto,
                     ForceGroup = force
                 });
@@ -804,7 +804,7 @@ public partial class MainWindow : Window
         // returns the page that holds that project.
         var page = _pager.Slice(_filtered, keepProject == null ? null : r => r.Project.Id == keepProject);
 
-        var rows2 = new List<ProjectRow>();
+        var displayRows = new List<ProjectRow>();
         foreach (var row in page)
         {
             var id = row.Project.Id;
@@ -814,15 +814,15 @@ public partial class MainWindow : Window
             row.Expanded = row.IsGroup &&
                 (_expanded.Contains(id) || (row.AutoExpand && !_collapsed.Contains(id)) ||
                  (selectKey != null && row.VisibleChildren.Any(o => "O:" + o.Order.Id == selectKey)));
-            rows2.Add(row);
+            displayRows.Add(row);
             // Child rows go right after their parent, so the flat list reads as a tree.
-            if (row.Expanded) rows2.AddRange(row.VisibleChildren.Select(o => new ProjectRow(row.ListItem, true, row.Orders, o)));
+            if (row.Expanded) displayRows.AddRange(row.VisibleChildren.Select(o => new ProjectRow(row.ListItem, true, row.Orders, o)));
         }
-        Grid.ItemsSource = rows2;
-        if (!_widthsCapped && rows2.Count > 0) { Layout.CapAutoWidths(Grid, WidthPrefix); _widthsCapped = true; }
+        Grid.ItemsSource = displayRows;
+        if (!_widthsCapped && displayRows.Count > 0) { Layout.CapAutoWidths(Grid, WidthPrefix); _widthsCapped = true; }
         // Selection is restored by key through ProjectRow.Matches and scrolled into view. If the
         // key is no longer in the page, nothing is selected.
-        if (selectKey != null && rows2.FirstOrDefault(r => r.Matches(selectKey)) is { } target)
+        if (selectKey != null && displayRows.FirstOrDefault(r => r.Matches(selectKey)) is { } target)
         {
             Grid.SelectedItem = target;
             Grid.ScrollIntoView(target);
@@ -1123,15 +1123,13 @@ public partial class MainWindow : Window
 
     private static string MoneySummary(IReadOnlyList<ProjectMoney> money)
     {
-        var showMoney = true;
-        var balance = false;
         var parts = new List<string>();
         // Amounts use "#,0.##": thousands separators and at most two decimals, so 12345.5 shows as
         // 12,345.5.
-        if (showMoney) parts.Add($"订单金额 {money.Sum(m => m.OrderAmount):#,0.##}");
-        if (showMoney && !balance) parts.Add($"应收 {money.Sum(m => m.Receivable):#,0.##}");
-        if (!balance) parts.Add($"已收 {money.Sum(m => m.Paid):#,0.##}");
-        if (showMoney && !balance) parts.Add($"余额 {money.Sum(m => m.Balance):#,0.##}");
+        parts.Add($"订单金额 {money.Sum(m => m.OrderAmount):#,0.##}");
+        parts.Add($"应收 {money.Sum(m => m.Receivable):#,0.##}");
+        parts.Add($"已收 {money.Sum(m => m.Paid):#,0.##}");
+        parts.Add($"余额 {money.Sum(m => m.Balance):#,0.##}");
         return parts.Count == 0 ? "" : "　｜　" + string.Join("　", parts);
     }
 
@@ -1254,7 +1252,7 @@ public partial class MainWindow : Window
         var path = PathOf(cell);
         // Stage, shipping and expander cells act on a single click, so a double-click there opens
         // no editor.
-        if (StageOf(cell) != null || path == "FinishedText" || path == "Expander")
+        if (StageOf(cell) != null || path == "FinishedText" || path == Layout.ExpanderPath)
             return;
 
         // Group rows and projects without an order open the project editor. Order rows and
@@ -1272,7 +1270,7 @@ public partial class MainWindow : Window
         void Take() { e.Handled = true; Grid.SelectedItem = row; }
 
         var path = PathOf(cell);
-        if (path == "Expander")
+        if (path == Layout.ExpanderPath)
         {
             if (row.IsGroup) { e.Handled = true; Toggle(row); }
             return;
@@ -1516,10 +1514,10 @@ public partial class MainWindow : Window
 
     private void MarkFinished(OrderListItem item)
     {
-        var x = item.Order;
+        var order = item.Order;
         // The dialog starts from the shipping date, falls back to today when the order is shipped
         // without a date, and starts empty when it is not shipped.
-        var current = x.Finished ? x.FinishedAt?.ToString("yyyy-MM-dd") ?? DateTime.Today.ToString("yyyy-MM-dd") : null;
+        var current = order.Finished ? order.FinishedAt?.ToString("yyyy-MM-dd") ?? DateTime.Today.ToString("yyyy-MM-dd") : null;
         var result = DateMarkWindow.Ask(this, OrderCaption(item) + "　·　出货日期", current, "取消出货", "出货日期", null);
         if (result != null) ChangeOrder(item, x => { x.Finished = !result.Remove; x.FinishedAt = result.Remove ? null : result.Date; });
     }
@@ -1644,16 +1642,16 @@ public partial class MainWindow : Window
         else
         {
             // 项目列表的状态来自默认订单
-            var source = (IReadOnlyDictionary<string, string>)(row.Single?.Order.Stages ?? p.Stages);
+            var source = row.Single?.Order.Stages ?? p.Stages;
             foreach (var stage in App.Statuses)
             {
-                var value = source.TryGetValue(stage, out var date);
-                var stageItem = item(stage + (value ? "　" + date + "（改日期/取消…）" : ""), () =>
+                var isMarked = source.TryGetValue(stage, out var date);
+                var stageItem = item(stage + (isMarked ? "　" + date + "（改日期/取消…）" : ""), () =>
                 {
                     if (row.Single is { } one) MarkStep(one, stage);
                     else MarkStage(row, stage);
                 });
-                stageItem.IsChecked = value;
+                stageItem.IsChecked = isMarked;
                 stages.Items.Add(stageItem);
             }
         }
@@ -1721,9 +1719,8 @@ public partial class MainWindow : Window
         menu.Items.Add(new Separator());
 
         var stages = new MenuItem { Header = "状态（打勾）" };
-        foreach (var st in App.Statuses)
+        foreach (var stage in App.Statuses)
         {
-            var stage = st;
             var date = data.Stages.GetValueOrDefault(stage);
             var stageItem = item(stage + (date != null ? "　" + date + "（改日期/取消…）" : ""), () => MarkStep(order, stage));
             stageItem.IsChecked = date != null;

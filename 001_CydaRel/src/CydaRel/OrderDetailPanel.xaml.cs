@@ -225,20 +225,20 @@ public partial class OrderDetailPanel : System.Windows.Controls.UserControl
     /// <summary>订单用料：拿正在做的库存（含占用）按这单清单重算现在能不能备齐。</summary>
     private void ShowMaterials(string orderId, IReadOnlyList<OrderLine> lines, decimal amount)
     {
-        var palette = App.Repository.GetSlabs();
+        var slabs = App.Repository.GetSlabs();
         // Recomputed from current stock and the loss rate on every call, so reservations made
         // elsewhere show up here.
-        var needs = StockPlan.Build(orderId, lines, App.Repository.GetStockItems(), palette, App.Settings.SlabLossRate);
+        var needs = StockPlan.Build(orderId, lines, App.Repository.GetStockItems(), slabs, App.Settings.SlabLossRate);
         DetailMaterials.ItemsSource = needs.Select(n =>
             new MaterialRow(n.Name, n.NeedArea, n.ReservedArea + n.UsedArea, n.State)).ToList();
 
         // Costs are computed over all stock moves and looked up by order id, so an order with no
-        // moves gets zero for both. With amount 1000, material 600 and labor 100, the text shows a
+        // moves gets zero for both. With amount 1000, slab cost 600 and aux cost 100, the text shows a
         // cost of 700 and a margin of 300.
-        var (materialCost, laborCost) = MaterialCost.ByOrder(palette, App.Repository.GetStockMoves()).GetValueOrDefault(orderId);
-        DetailCostText.Text = materialCost + laborCost == 0
+        var (slabCost, auxCost) = MaterialCost.ByOrder(slabs, App.Repository.GetStockMoves()).GetValueOrDefault(orderId);
+        DetailCostText.Text = slabCost + auxCost == 0
             ? "还没有出库记录"
-            : "材料成本 " + StockUi.Money(materialCost + laborCost) + "，毛利 " + StockUi.Money(amount - materialCost - laborCost);
+            : "材料成本 " + StockUi.Money(slabCost + auxCost) + "，毛利 " + StockUi.Money(amount - slabCost - auxCost);
         // Only needs tied to a stock item count as shortages.
         var shortage = needs.Count(n => n.Item != null && n.Shortage > 0);
         DetailMaterialTab.Header = needs.Count == 0 ? "用料" : shortage > 0
@@ -291,9 +291,9 @@ public partial class OrderDetailPanel : System.Windows.Controls.UserControl
 
         // A file inside the project folder is shown by its relative path, and any other file by
         // its name alone.
-        var fromProject = _folder.Length > 0 && path.StartsWith(_folder, StringComparison.OrdinalIgnoreCase)
+        var shownPath = _folder.Length > 0 && path.StartsWith(_folder, StringComparison.OrdinalIgnoreCase)
             ? Path.GetRelativePath(_folder, path) : Path.GetFileName(path);
-        PreviewHint.Text = (isLinked ? "关联：" : "项目图：") + fromProject;
+        PreviewHint.Text = (isLinked ? "关联：" : "项目图：") + shownPath;
 
         var stamp = File.GetLastWriteTimeUtc(path);
         // A cache hit also needs the same last write time, so an edited file is read again.

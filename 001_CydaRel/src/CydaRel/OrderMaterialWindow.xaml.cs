@@ -55,9 +55,9 @@ public partial class OrderMaterialWindow : Window
         IReadOnlyList<StockItem> items = repo.GetStockItems();
         // ToDictionary throws on a duplicate key, so stock item ids must be unique for Reload to
         // succeed.
-        Dictionary<string, StockItem> names = items.ToDictionary(i => i.Id);
+        Dictionary<string, StockItem> itemsById = items.ToDictionary(i => i.Id);
         // An item id that is not found gives an empty name instead of an exception.
-        string Name(string itemId) => names.TryGetValue(itemId, out StockItem? i) ? i.DisplayName : "";
+        string Name(string itemId) => itemsById.TryGetValue(itemId, out StockItem? i) ? i.DisplayName : "";
         IReadOnlyList<Slab> slabs = repo.GetSlabs();
         IReadOnlyList<StockMove> moves = repo.GetStockMoves();
 
@@ -110,7 +110,7 @@ public partial class OrderMaterialWindow : Window
         {
             // The result is discarded on purpose. An unknown item leaves item null, and the unit
             // falls back to an empty string.
-            _ = names.TryGetValue(g.Key, out StockItem? item);
+            _ = itemsById.TryGetValue(g.Key, out StockItem? item);
             return new AuxRow(Name(g.Key), item?.Unit ?? "",
                 -g.Where(r => r.Move.Kind == "出库").Sum(r => r.Move.Qty),
                 g.Where(r => r.Move.Kind == "退库").Sum(r => r.Move.Qty),
@@ -118,14 +118,14 @@ public partial class OrderMaterialWindow : Window
         }).ToList();
 
         // 大板成本（切出来的余料不另算）+ 辅料 = 材料成本，对照订单金额看毛利
-        (decimal materialCost, decimal auxCost) = MaterialCost.ByOrder(slabs, moves).GetValueOrDefault(_orderId);
+        (decimal slabCost, decimal auxCost) = MaterialCost.ByOrder(slabs, moves).GetValueOrDefault(_orderId);
         // An order that cannot be found counts as zero income. If the order has no cost entry,
         // GetValueOrDefault on the line above makes both costs zero.
         decimal income = repo.GetOrders().FirstOrDefault(o => o.Order.Id == _orderId)?.Amount ?? 0m;
-        decimal cost = materialCost + auxCost;
+        decimal cost = slabCost + auxCost;
         // The percentage is shown only when income is not zero, which avoids dividing by zero. For
         // example, income 1000 and cost 700 give a margin of 300 (30%).
-        CostText.Text = $"材料成本：大板 {StockUi.Money(materialCost)} + 辅料 {StockUi.Money(auxCost)} = {StockUi.Money(cost)}　　" +
+        CostText.Text = $"材料成本：大板 {StockUi.Money(slabCost)} + 辅料 {StockUi.Money(auxCost)} = {StockUi.Money(cost)}　　" +
             $"订单金额 {StockUi.Money(income)}　　毛利 {StockUi.Money(income - cost)}" +
             (income == 0 ? "" : $"（{(income - cost) / income * 100:0.#}%）");
     }

@@ -24,7 +24,7 @@ public partial class ReportsPage
     private static readonly string[] BuiltIn =
     [
         Overview, Debt, Flow, Summary, Statement, Performance, Staff, Ranking,
-        Usage, Progress, Factory, Stock, Profit, Loss, StockFlowName, Supplier, Custom,
+        Usage, Progress, Factory, Stock, Profit, Loss, StockFlow, Supplier, Custom,
     ];
 
     /// <summary>
@@ -42,7 +42,7 @@ public partial class ReportsPage
     private const string Progress = "生产进度";
     private const string Stock = "库存余额";
     private const string Profit = "订单毛利";
-    private const string StockFlowName = "出入库流水";
+    private const string StockFlow = "出入库流水";
     private const string Ranking = "客户排行与同比";
     private const string Factory = "外协加工厂";
     private const string Supplier = "供应商采购";
@@ -505,7 +505,7 @@ public partial class ReportsPage
                     Progress => Reports.Progress(d, stageOrder),
                     Stock => Reports.InventoryBalance(d),
                     Profit => Reports.OrderProfit(d, from, to),
-                    StockFlowName => Reports.StockFlow(d, from, to),
+                    StockFlow => Reports.StockFlow(d, from, to),
                     Ranking => Reports.CustomerRanking(d, from, to),
                     Factory => Reports.FactoryStats(d, orderColumn, from, to),
                     Supplier => Reports.SupplierPurchase(d, from, to),

@@ -232,7 +232,7 @@ public partial class StockInWindow : Window
 
         var order = OrderBox.SelectedItem as StockUi.OrderChoice;
         // Blank text fields become null, and a cleared date falls back to today.
-        var add = new StockIn
+        var stockIn = new StockIn
         {
             Date = DateOnly.FromDateTime(DateBox.SelectedDate ?? DateTime.Today),
             Supplier = string.IsNullOrWhiteSpace(SupplierBox.Text) ? null : SupplierBox.Text.Trim(),
@@ -244,7 +244,7 @@ public partial class StockInWindow : Window
         // Qty was checked to be greater than 0 above, so Value is present; a missing unit cost is
         // stored as 0.
         var moveList = aux.Select(a => new StockMove { ItemId = FindItem(a.Item, false)!.Id, Qty = a.Qty!.Value, UnitCost = a.UnitCost ?? 0, Note = a.Note }).ToList();
-        App.Repository.InsertStockIn(add, slabList, moveList);
+        App.Repository.InsertStockIn(stockIn, slabList, moveList);
         // Closes the dialog and tells the caller that a receipt was saved.
         DialogResult = true;
     }

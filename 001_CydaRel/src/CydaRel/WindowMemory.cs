@@ -41,12 +41,12 @@ internal static class WindowMemory
             window.Height = height;
         }
 
-        var size = new Rect(place.Left, place.Top, width, height);
+        var bounds = new Rect(place.Left, place.Top, width, height);
         // Requires a strip of title bar on screen: the left edge at least 80 px from the right
         // edge and the top at least 40 above the bottom.
-        var visible = screen.IntersectsWith(size)
-            && size.Left + 80 < screen.Right            // 至少得露出点标题栏，别整个掉出边去
-            && size.Top >= screen.Top - 10 && size.Top + 40 < screen.Bottom;
+        var visible = screen.IntersectsWith(bounds)
+            && bounds.Left + 80 < screen.Right            // 至少得露出点标题栏，别整个掉出边去
+            && bounds.Top >= screen.Top - 10 && bounds.Top + 40 < screen.Bottom;
         if (visible)
         {
             window.WindowStartupLocation = WindowStartupLocation.Manual;
