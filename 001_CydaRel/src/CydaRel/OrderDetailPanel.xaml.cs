@@ -233,8 +233,8 @@ public partial class OrderDetailPanel : System.Windows.Controls.UserControl
             new MaterialRow(n.Name, n.NeedArea, n.ReservedArea + n.UsedArea, n.State)).ToList();
 
         // Costs are computed over all stock moves and looked up by order id, so an order with no
-        // moves gets zero for both. With amount 1000, slab cost 600 and aux cost 100, the text shows a
-        // cost of 700 and a margin of 300.
+        // moves gets zero for both. With amount 1000, slab cost 600 and aux cost 100, the text shows
+        // a cost of 700 and a margin of 300.
         var (slabCost, auxCost) = MaterialCost.ByOrder(slabs, App.Repository.GetStockMoves()).GetValueOrDefault(orderId);
         DetailCostText.Text = slabCost + auxCost == 0
             ? "还没有出库记录"
